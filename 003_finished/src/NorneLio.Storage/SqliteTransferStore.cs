@@ -130,7 +130,7 @@ ON CONFLICT(transfer_id, file_id) DO UPDATE SET
             using var cmd = conn.CreateCommand();
             cmd.CommandText = """
 SELECT * FROM transfer_jobs
-WHERE state NOT IN ('completed', 'cancelled', 'failed', 'expired')
+WHERE state NOT IN ('completed', 'cancelled', 'failed', 'expired', 'rejected', 'cancelled_by_sender', 'cancelled_by_receiver')
 ORDER BY created_at DESC;
 """;
             return Task.FromResult(ReadAll(cmd, conn));

@@ -228,6 +228,89 @@ public sealed class PeerWebSocketClient : IPeerSignalingClient, IAsyncDisposable
             code
         }, ct);
 
+    public Task SendOfferAsync(string targetDeviceId, string transferId, string sdp, CancellationToken ct = default)
+        => SendAsync("webrtc_offer", new { target_device_id = targetDeviceId, transfer_id = transferId, sdp }, ct);
+
+    public Task SendOfferAsync(string targetDeviceId, string transferId, JsonElement payload, CancellationToken ct = default)
+        => SendAsync("webrtc_offer", new { target_device_id = targetDeviceId, transfer_id = transferId, offer = payload }, ct);
+
+    public Task SendAnswerAsync(string targetDeviceId, string transferId, string sdp, string? selectedCapabilitiesHash, CancellationToken ct = default)
+        => SendAsync("webrtc_answer", new
+        {
+            target_device_id = targetDeviceId,
+            transfer_id = transferId,
+            sdp,
+            selected_capabilities_hash = selectedCapabilitiesHash
+        }, ct);
+
+    public Task SendIceCandidateAsync(string targetDeviceId, string transferId, string candidate, string sdpMid, int sdpMLineIndex, CancellationToken ct = default)
+        => SendAsync("webrtc_ice_candidate", new
+        {
+            target_device_id = targetDeviceId,
+            transfer_id = transferId,
+            candidate,
+            sdp_mid = sdpMid,
+            sdp_mline_index = sdpMLineIndex
+        }, ct);
+
+    public Task SendTransferRejectAsync(string targetDeviceId, string transferId, string reason, CancellationToken ct = default)
+        => SendAsync("transfer_reject", new { target_device_id = targetDeviceId, transfer_id = transferId, reason }, ct);
+
+    public Task SendWebRtcCloseAsync(string targetDeviceId, string transferId, CancellationToken ct = default)
+        => SendAsync("webrtc_close", new { target_device_id = targetDeviceId, transfer_id = transferId }, ct);
+
+    public Task SendRouteAsync(JsonElement payload, CancellationToken ct = default)
+        => SendAsync("route", payload, ct);
+
+    public Task SendBadgeUpdateAsync(int count, CancellationToken ct = default)
+        => SendAsync("badge_update", new { count }, ct);
+
+    public Task SendChatMessageAsync(string recipientUserId, string conversationId, string message, CancellationToken ct = default)
+        => SendAsync("chat_message", new { recipient_user_id = recipientUserId, conversation_id = conversationId, message }, ct);
+
+    public Task SendChatConversationReadAsync(string otherUserId, long? through = null, CancellationToken ct = default)
+        => SendAsync("chat_conversation_read", new { other_user_id = otherUserId, through }, ct);
+
+    public async Task<string> SendPolicyAskAsync(
+        string targetDeviceId,
+        string policy,
+        string rootId,
+        string relativePath,
+        string? conflictResolution = null,
+        string? deviceName = null,
+        string? transferId = null,
+        CancellationToken ct = default)
+    {
+        var id = transferId ?? $"tr_{Guid.NewGuid():N}";
+        await SendAsync("policy_ask", new
+        {
+            target_device_id = targetDeviceId,
+            transfer_id = id,
+            policy,
+            root_id = rootId,
+            relative_path = relativePath,
+            conflict_resolution = conflictResolution,
+            device_name = deviceName
+        }, ct);
+        return id;
+    }
+
+    public Task SendPolicyResultAsync(
+        string targetDeviceId,
+        string transferId,
+        bool approved,
+        string? denyReason = null,
+        PeerResolvedSpec? resolvedSpec = null,
+        CancellationToken ct = default)
+        => SendAsync("policy_result", new
+        {
+            target_device_id = targetDeviceId,
+            transfer_id = transferId,
+            approved,
+            deny_reason = denyReason,
+            resolved_spec = resolvedSpec
+        }, ct);
+
     private async Task ReceiveLoopAsync(ClientWebSocket socket, CancellationToken ct)
     {
         var buffer = new byte[16 * 1024];

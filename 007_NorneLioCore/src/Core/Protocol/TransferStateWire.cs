@@ -20,6 +20,12 @@ public static class TransferStateWire
         TransferState.Cancelled => "cancelled",
         TransferState.Failed => "failed",
         TransferState.Expired => "expired",
+        TransferState.AwaitingAccept => "awaiting_accept",
+        TransferState.PeerOffline => "peer_offline",
+        TransferState.PeerUnreachable => "peer_unreachable",
+        TransferState.Rejected => "rejected",
+        TransferState.CancelledBySender => "cancelled_by_sender",
+        TransferState.CancelledByReceiver => "cancelled_by_receiver",
         _ => throw new ArgumentOutOfRangeException(nameof(state), state, null)
     };
 
@@ -41,6 +47,12 @@ public static class TransferStateWire
         "cancelled" => TransferState.Cancelled,
         "failed" => TransferState.Failed,
         "expired" => TransferState.Expired,
+        "awaiting_accept" => TransferState.AwaitingAccept,
+        "peer_offline" => TransferState.PeerOffline,
+        "peer_unreachable" => TransferState.PeerUnreachable,
+        "rejected" => TransferState.Rejected,
+        "cancelled_by_sender" => TransferState.CancelledBySender,
+        "cancelled_by_receiver" => TransferState.CancelledByReceiver,
         _ => throw new ArgumentException("Unknown transfer state: " + value, nameof(value))
     };
 }

@@ -24,9 +24,9 @@ public interface IIdentityStore
     void SaveRegisteredDeviceId(string deviceId);
 
     /// <summary>
-    /// The device name the user chose; empty = use the platform default.
+    /// The device name the user chose; null = use the platform default.
     /// </summary>
-    string SavedDeviceName();
+    string? SavedDeviceName();
     void SaveDeviceName(string name);
     void ClearDeviceName();
 

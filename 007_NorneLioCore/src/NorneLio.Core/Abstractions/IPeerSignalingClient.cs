@@ -1,3 +1,4 @@
+using NorneLio.Core.Models;
 using NorneLio.Core.Protocol;
 using System.Text.Json;
 
@@ -10,12 +11,33 @@ namespace NorneLio.Core.Abstractions;
 /// </summary>
 public interface IPeerSignalingClient : IAsyncDisposable
 {
-    event EventHandler Opened;
-    event EventHandler<Exception?>? Closed;
-    event EventHandler<PeerSignalingEventArgs>? PeerEvent;
+    event EventHandler? Connected;
+    event EventHandler<string>? Disconnected;
+    event EventHandler<PeerSignalingEventArgs>? EventReceived;
 
-    Task ConnectAsync(string accessToken, PeerCapabilities capabilities, CancellationToken ct = default);
-    Task CloseAsync(CancellationToken ct = default);
+    bool IsConnected { get; }
+
+    /// <summary>Connects with a one-time ticket, as the device with this installation id.</summary>
+    Task ConnectAsync(string installationId, string oneTimeTicket, PeerCapabilities capabilities, CancellationToken ct = default);
+    Task CloseAsync();
+
+    /// <summary>Sends one event; false when not connected or the send failed.</summary>
+    Task<bool> SendAsync(string eventName, object? payload = null, CancellationToken ct = default);
+
+    Task<bool> SendSignalAsync<TSignal>(string eventName, long targetUserId, string targetDeviceId, string transferId, TSignal signal, CancellationToken ct = default);
+
+    Task<bool> SendTransferOfferAsync(long targetUserId, string targetDeviceId, string transferId, IReadOnlyList<PeerFileMetadata> files, PersonalCloudTransferTag? cloudTag = null, string? sourceDeviceId = null, string? initiatorDeviceId = null, CancellationToken ct = default);
+
+    Task<bool> SendRemoteSendRequestAsync(long targetUserId, string targetDeviceId, string transferId, long recipientUserId, string recipientDeviceId, string rootId, string relativePath, CancellationToken ct = default);
+
+    /// <summary>Sends a transfer_* control event to one peer device.</summary>
+    Task<bool> SendTransferResponseAsync(string eventName, long targetUserId, string targetDeviceId, string transferId, CancellationToken ct = default);
+
+    Task<bool> SendTransferAcceptAsync(long targetUserId, string targetDeviceId, string transferId, int resumeFileIndex, long resumeFromBytes, IReadOnlyList<int>? acceptedIndices = null, CancellationToken ct = default);
+
+    Task<bool> SendTransferStateAsync(long targetUserId, string targetDeviceId, string transferId, TransferState state, bool? verified = null, CancellationToken ct = default);
+
+    Task<bool> SendPairingConfirmCodeAsync(long targetUserId, string targetDeviceId, string pairingId, string code, CancellationToken ct = default);
 
     Task SendOfferAsync(
         string targetDeviceId, string transferId, string sdp, CancellationToken ct = default);
