@@ -16,8 +16,15 @@ public sealed partial class DevicesPage : Page
 
         MyDevicesList.ItemsSource = _viewModel.MyDevices;
         DevicesList.ItemsSource = _viewModel.TrustedDevices;
+        _viewModel.DeviceRevoked += OnDeviceRevoked;
 
         Loaded += async (_, _) => await RefreshAsync();
+    }
+
+    // This PC was revoked: the window goes back to setting the device up.
+    private void OnDeviceRevoked(object? sender, EventArgs e)
+    {
+        (App.MainWindowInstance?.Content as Frame)?.Navigate(typeof(DeviceSetupPage));
     }
 
     private async void OnRefreshClick(object sender, RoutedEventArgs e) => await RefreshAsync();

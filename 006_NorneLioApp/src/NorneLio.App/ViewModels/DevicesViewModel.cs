@@ -80,13 +80,13 @@ public sealed partial class DevicesViewModel : ObservableObject
                         "Account device " + Describe(account.Device)
                         + " has no trust link, so its trust actions stay hidden. It is not in /peer/trusted-devices.");
                 }
-                MyDevices.Add(new DeviceRow(account.Device, account.IsTrusted, IsOwnAccountDevice: true));
+                MyDevices.Add(new DeviceRow(account.Device, account.IsTrusted, isOwnAccountDevice: true));
             }
 
             TrustedDevices.Clear();
             foreach (PeerDevice device in listing.OtherAccountDevices)
             {
-                TrustedDevices.Add(new DeviceRow(device, IsTrusted: true, IsOwnAccountDevice: false));
+                TrustedDevices.Add(new DeviceRow(device, isTrusted: true, isOwnAccountDevice: false));
             }
 
             SendableDevices.Clear();
@@ -162,7 +162,7 @@ public sealed partial class DevicesViewModel : ObservableObject
             int index = MyDevices.IndexOf(row);
             if (index >= 0)
             {
-                MyDevices[index] = new DeviceRow(row.Device, IsTrusted: false, IsOwnAccountDevice: true);
+                MyDevices[index] = new DeviceRow(row.Device, isTrusted: false, isOwnAccountDevice: true);
             }
         }
         catch (PeerApiException ex)

@@ -15,7 +15,7 @@ public sealed partial class ForgotPasswordViewModel : ObservableObject
     private readonly IPeerApiClient _api;
 
     [ObservableProperty]
-    private ForgotPasswordStage _stage = ForgotPasswordStage.RequestCode;
+    private ForgotPasswordStage _stage = ForgotPasswordStage.EnterEmail;
 
     [ObservableProperty] private string _email = "";
     [ObservableProperty] private string _resetCode = "";

@@ -255,6 +255,33 @@ public sealed partial class PairingViewModel : ObservableObject
         }
     }
 
+    /// <summary>
+    /// Cancels the pairing on the server, when one was created or joined, and goes back to
+    /// <see cref="PairingStage.ChooseRole"/>.
+    /// </summary>
+    [RelayCommand]
+    private async Task CancelAsync()
+    {
+        var pairingId = _pairingId;
+        ResetTransientState();
+        Stage = PairingStage.ChooseRole;
+        if (pairingId is null)
+        {
+            return;
+        }
+
+        try
+        {
+            await _sessionManager.ExecuteAsync(
+                (token, ct) => _api.CancelPairingAsync(token, pairingId, ct));
+        }
+        catch (Exception ex)
+        {
+            // The pairing expires on the server in any case.
+            _logger.Warn("Pairing", $"Pairing cancel failed: {ex.GetType().Name}: {ex.Message}");
+        }
+    }
+
     // ---- Polling --------------------------------------------------------
 
     /// <summary>

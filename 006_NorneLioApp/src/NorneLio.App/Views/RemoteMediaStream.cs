@@ -93,7 +93,7 @@ public sealed class RemoteMediaStream : IRandomAccessStreamWithContentType
         uint count,
         InputStreamOptions options)
     {
-        return System.Runtime.InteropServices.WindowsRuntime.AsyncInfo.Run(
+        return System.Runtime.InteropServices.WindowsRuntime.AsyncInfo.Run<IBuffer, uint>(
             async (ct, progress) =>
             {
                 var requested = (int)Math.Min(count, Size - _position);

@@ -4,7 +4,6 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using NorneLio.App.ViewModels;
-using NorneLio.App.Windows;
 using WinRT.Interop;
 using Windows.System;
 

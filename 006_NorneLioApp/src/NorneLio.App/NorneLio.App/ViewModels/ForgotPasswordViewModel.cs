@@ -1,5 +1,4 @@
 using CommunityToolkit.Mvvm.ComponentModel;
-using NorneLio.Core.Interfaces;
 
 namespace NorneLio.App.ViewModels;
 

@@ -1,7 +1,6 @@
 using System;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using NorneLio.Core.Interfaces;
 
 namespace NorneLio.App.ViewModels;
 

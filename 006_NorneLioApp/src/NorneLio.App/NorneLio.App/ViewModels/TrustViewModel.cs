@@ -1,6 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using NorneLio.Core.Interfaces;
 
 namespace NorneLio.App.ViewModels;
 
