@@ -192,6 +192,7 @@ public sealed class PeerStreamingService : IPeerStreamingService, IAsyncDisposab
             };
             transport.TextMessageReceived += (_, data) => client.OnRangeFrameHeader(data);
             transport.BinaryMessageReceived += (_, data) => client.OnRangeData(data);
+            transport.DataChannelOpen += (_, _) => client.DataChannelOpenTcs.TrySetResult(true);
             transport.ConnectionStateChanged += (_, state) => _logger.Info("Streaming", $"OpenStreamAsync: connection state for {connectId} -> {state}");
             transport.Closed += (_, reason) =>
             {
@@ -716,6 +717,7 @@ public sealed class PeerStreamingService : IPeerStreamingService, IAsyncDisposab
     private sealed class ClientSession : IPeerMediaStream, IAsyncDisposable, IPeerMediaStreamInternal
     {
         private readonly ConcurrentDictionary<int, TaskCompletionSource<byte[]>> _pendingRanges = new();
+        private readonly ConcurrentDictionary<int, (byte[] Bytes, int[] Received)> _replies = new();
         private int _nextRequestId = 0;
 
         public ClientSession(StreamingWebRtcTransport transport, long targetUserId, string targetDeviceId, string connectId, long totalSize, string mimeType)
@@ -743,16 +745,26 @@ public sealed class PeerStreamingService : IPeerStreamingService, IAsyncDisposab
         {
         }
 
+        /// <summary>Copies one fragment (request id, total length, fragment offset, bytes) into its reply; the last one completes the read.</summary>
         public void OnRangeData(byte[] data)
         {
-            if (data.Length < 4)
+            if (data.Length < FragmentHeaderSize)
             {
                 return;
             }
             int id = (int)System.Buffers.Binary.BinaryPrimitives.ReadUInt32BigEndian(data.AsSpan(0, 4));
-            if (_pendingRanges.TryRemove(id, out var tcs))
+            int total = System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(data.AsSpan(4, 4));
+            int fragmentOffset = System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(data.AsSpan(8, 4));
+            int length = data.Length - FragmentHeaderSize;
+            if (!_pendingRanges.ContainsKey(id) || total < 0 || fragmentOffset < 0 || fragmentOffset > total - length)
             {
-                tcs.TrySetResult(data[4..]);
+                return;
+            }
+            var reply = _replies.GetOrAdd(id, _ => (new byte[total], new int[1]));
+            System.Buffer.BlockCopy(data, FragmentHeaderSize, reply.Bytes, fragmentOffset, length);
+            if ((reply.Received[0] += length) >= total && _pendingRanges.TryRemove(id, out var tcs))
+            {
+                tcs.TrySetResult(reply.Bytes);
             }
         }
 
@@ -784,6 +796,7 @@ public sealed class PeerStreamingService : IPeerStreamingService, IAsyncDisposab
             finally
             {
                 _pendingRanges.TryRemove(id, out _);
+                _replies.TryRemove(id, out _);
             }
         }
 

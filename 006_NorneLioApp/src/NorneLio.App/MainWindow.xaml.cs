@@ -82,6 +82,7 @@ public sealed partial class MainWindow : Window
             _ = App.Services.GetRequiredService<NorneLio.Core.Abstractions.IPeerTransferManager>().StartAsync();
             _ = App.Services.GetRequiredService<NorneLio.Core.Abstractions.IPersonalCloudRemoteService>().StartAsync();
             _ = App.Services.GetRequiredService<NorneLio.Streaming.IPeerStreamingService>().StartAsync();
+            App.Services.GetRequiredService<NorneLio.Core.Abstractions.IPeerSearchService>(); // answers trusted devices' searches
             App.Services.GetRequiredService<NorneLio.Core.Abstractions.IPeerConnectionManager>().Start();
             this.RootFrame.Navigate(typeof(Views.ShellPage));
         }

@@ -44,6 +44,7 @@ internal static class AuthNavigation
             _ = transferManager.StartAsync();
             _ = remoteService.StartAsync();
             _ = streamingService.StartAsync();
+            App.Services.GetRequiredService<IPeerSearchService>(); // answers trusted devices' searches
             connectionManager.Start();
         }
         catch (Exception ex)
