@@ -652,23 +652,16 @@ public sealed class PeerTransferManager : IPeerTransferManager, IAsyncDisposable
         var session = Current(job);
         if (session is null)
         {
-            // The sender's candidates can overtake the offer: keep them for the answerer's transport.
-            lock (_gate)
-            {
-                session = new Session(job);
-                _sessions[job.TransferId] = session;
-            }
+            return;
         }
-        if (session.Transport is { } transport && job.Direction == TransferDirection.Send)
+
+        if (session.Transport is { } transport)
         {
             await transport.AddRemoteIceCandidateAsync(candidate, mid, index);
         }
-        else if (session.Transport is { } answerer)
-        {
-            await answerer.AddRemoteIceCandidateAsync(candidate, mid, index);
-        }
         else
         {
+            // The sender's candidates can overtake its offer: keep them for the answerer's transport.
             session.QueueCandidate(candidate, mid, index);
         }
     }

@@ -21,8 +21,7 @@ public sealed class SecureIdentityStore : IIdentityStore
         _filePath = Path.Combine(storageDirectory, "identity.dat");
         var saved = ProtectedFile.Read(_filePath);
         _data = saved is null ? NewIdentity() : JsonSerializer.Deserialize<IdentityData>(saved) ?? NewIdentity();
-        _key = ECDsa.Create();
-        _key.ImportPkcs8PrivateKey(Convert.FromBase64String(_data.PrivateKey), out _);
+        _key = LoadKey(_data);
         if (saved is null) Persist();
     }
 
@@ -59,8 +58,7 @@ public sealed class SecureIdentityStore : IIdentityStore
         {
             _data = NewIdentity();
             _key.Dispose();
-            _key = ECDsa.Create();
-            _key.ImportPkcs8PrivateKey(Convert.FromBase64String(_data.PrivateKey), out _);
+            _key = LoadKey(_data);
             Persist();
         }
     }
@@ -75,6 +73,13 @@ public sealed class SecureIdentityStore : IIdentityStore
     }
 
     private void Persist() => ProtectedFile.Write(_filePath, JsonSerializer.SerializeToUtf8Bytes(_data));
+
+    private static ECDsa LoadKey(IdentityData data)
+    {
+        var key = ECDsa.Create();
+        key.ImportPkcs8PrivateKey(Convert.FromBase64String(data.PrivateKey), out _);
+        return key;
+    }
 
     private static IdentityData NewIdentity()
     {

@@ -980,9 +980,7 @@ public sealed class PersonalCloudRemoteService : IPersonalCloudRemoteService, IA
             throw new ArgumentException("Backup requires a file path.", nameof(relativePath));
         }
 
-        var backupRoot = string.IsNullOrEmpty(configuredBackupFolder)
-            ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "NorneLioBackups")
-            : configuredBackupFolder;
+        var backupRoot = BackupStore.RootFolder(configuredBackupFolder);
 
         var deviceRoot = backupSessionSeconds is { } session
             ? ResolveSnapshotFolder(backupRoot, senderDeviceId, senderDeviceName, session)   // Complete
