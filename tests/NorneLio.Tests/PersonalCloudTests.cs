@@ -134,6 +134,15 @@ public class PersonalCloudTests(PeerServerFixture fixture) : IClassFixture<PeerS
         Assert.Equal("Laptop/Documents", Assert.Single(await remote.ListRemoteAsync(host.UserId, host.DeviceId, "_backup", "Laptop")).RelativePath);
         await remote.DeleteRemoteAsync(host.UserId, host.DeviceId, "_backup", "Laptop/Documents/notes.md");
         Assert.False(File.Exists(Path.Combine(host.Storage.Path, "Backups", "Laptop", "Documents", "notes.md")));
+
+        // A Complete backup names its session and lands in that session's snapshot folder.
+        var session = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+        var snapshot = await guest.Get<IPeerTransferManager>().SendFilesAsync(host.UserId, host.DeviceId, "Desk PC", [local],
+            new PersonalCloudTransferTag { RootId = "_backup", RelativePath = "Documents/notes.md", Mode = PersonalCloudTransferMode.Backup, BackupSession = session });
+        await Accounts.EventuallyAsync(() => snapshot.State == TransferState.Completed);
+        var when = DateTimeOffset.FromUnixTimeSeconds(session).ToLocalTime().ToString("dd-MM-yyyy HH-mm", System.Globalization.CultureInfo.InvariantCulture);
+        Assert.True(File.Exists(Path.Combine(host.Storage.Path, "Backups", $"Laptop {when}", "Documents", "notes.md")));
+        Assert.False(File.Exists(Path.Combine(host.Storage.Path, "Backups", "Laptop", "Documents", "notes.md")));
     }
 
     [Fact]

@@ -20,14 +20,21 @@ namespace NorneLio.Tests;
 /// </summary>
 public sealed class TestDevice : IAsyncDisposable
 {
-    private readonly ServiceProvider _services;
+    private readonly PeerServerHost _server;
+    private ServiceProvider _services;
 
     public TestDevice(PeerServerHost server)
     {
+        _server = server;
         Storage = new TempDir();
+        _services = Compose();
+    }
+
+    private ServiceProvider Compose()
+    {
         var services = new ServiceCollection();
-        services.AddSingleton(Options.Create(new ServerConfig { BaseUrl = server.BaseUrl, WebSocketUrl = server.SignalingUrl }));
-        services.AddSingleton(Options.Create(new SignalingConfig { Host = server.SignalingUrl }));
+        services.AddSingleton(Options.Create(new ServerConfig { BaseUrl = _server.BaseUrl, WebSocketUrl = _server.SignalingUrl }));
+        services.AddSingleton(Options.Create(new SignalingConfig { Host = _server.SignalingUrl }));
         var storageDirectory = Storage.Path;
         services.AddSingleton<IIdentityStore>(_ => new SecureIdentityStore(storageDirectory));
         services.AddSingleton<ISessionStore>(_ => new SecureSessionStore(storageDirectory));
@@ -58,7 +65,7 @@ public sealed class TestDevice : IAsyncDisposable
             sp.GetRequiredService<IPeerApiClient>(),
             sp.GetRequiredService<IPeerSessionManager>(),
             sp.GetRequiredService<IAppLogger>()));
-        _services = services.BuildServiceProvider();
+        return services.BuildServiceProvider();
     }
 
     public TempDir Storage { get; }
@@ -89,6 +96,20 @@ public sealed class TestDevice : IAsyncDisposable
         await Get<IPeerDeviceRegistrar>().RegisterAsync(deviceName);
         var settings = Get<IAppSettingsStore>();
         settings.Save(settings.Get() with { PersonalCloudEnabled = personalCloud, ReceiveFolder = Storage.Sub("Received"), BackupFolder = Storage.Sub("Backups") });
+        await StartServicesAsync();
+    }
+
+    /// <summary>Closes the app and opens it again: a new composition over the same storage folder.</summary>
+    public async Task RestartAsync()
+    {
+        await StopServicesAsync();
+        await _services.DisposeAsync();
+        _services = Compose();
+        await StartServicesAsync();
+    }
+
+    private async Task StartServicesAsync()
+    {
         await Get<IPeerTransferManager>().StartAsync();
         await Get<IPersonalCloudRemoteService>().StartAsync();
         await Get<IPeerStreamingService>().StartAsync();
@@ -110,12 +131,17 @@ public sealed class TestDevice : IAsyncDisposable
 
     public async ValueTask DisposeAsync()
     {
+        await StopServicesAsync();
+        await _services.DisposeAsync();
+        Storage.Dispose();
+    }
+
+    private async Task StopServicesAsync()
+    {
         await Get<IPeerConnectionManager>().StopAsync();
         await Get<IPeerTransferManager>().StopAsync();
         await Get<IPersonalCloudRemoteService>().StopAsync();
         await Get<IPeerStreamingService>().StopAsync();
-        await _services.DisposeAsync();
-        Storage.Dispose();
     }
 }
 

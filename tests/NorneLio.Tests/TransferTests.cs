@@ -79,7 +79,7 @@ public class TransferTests(PeerServerFixture fixture) : IClassFixture<PeerServer
     }
 
     [Fact]
-    public async Task ARejectedSendIsRetriedAndThenCompletes()
+    public async Task ARejectedSendIsRetriedFromHistoryAfterTheSenderRestartsAndThenCompletes()
     {
         var (a, b) = await Accounts.PairedAsync(Server);
         await using var _a = a;
@@ -92,10 +92,13 @@ public class TransferTests(PeerServerFixture fixture) : IClassFixture<PeerServer
 
         var job = await a.Get<IPeerTransferManager>().SendFilesAsync(b.UserId, b.DeviceId, "Laptop", [file]);
         await Accounts.EventuallyAsync(() => job.State == TransferState.Rejected);
-        await a.Get<IPeerTransferManager>().RetryAsync(job.TransferId);
+        await a.RestartAsync();
+        var listed = Assert.Single(await a.Get<IPeerTransferManager>().GetHistoryAsync(), j => j.TransferId == job.TransferId);
+        await a.Get<IPeerTransferManager>().RetryAsync(listed.TransferId);
 
-        await Accounts.EventuallyAsync(() => job.State == TransferState.Completed);
-        Assert.True(File.Exists(Path.Combine(b.Storage.Path, "Received", "report.pdf")));
+        await Accounts.EventuallyAsync(() => Job(a, job.TransferId)?.State == TransferState.Completed
+            && Job(b, job.TransferId)?.State == TransferState.Completed);
+        Assert.Equal(File.ReadAllBytes(file), File.ReadAllBytes(Path.Combine(b.Storage.Path, "Received", "report.pdf")));
     }
 
     [Fact]

@@ -413,6 +413,14 @@ public sealed class PeerTransferManager : IPeerTransferManager, IAsyncDisposable
 
     public async Task RetryAsync(string transferId, CancellationToken ct = default)
     {
+        bool known;
+        lock (_gate) known = _jobs.ContainsKey(transferId);
+        if (!known && await _store.GetAsync(transferId, ct) is { } stored)
+        {
+            // A job that ended before a restart is only in the history.
+            lock (_gate) _jobs.TryAdd(transferId, stored);
+        }
+
         var job = Require(transferId);
         if (job.State is not (TransferState.Failed or TransferState.PeerOffline or TransferState.PeerUnreachable or TransferState.Rejected))
         {
@@ -1007,7 +1015,10 @@ public sealed class PeerTransferManager : IPeerTransferManager, IAsyncDisposable
                 "download" => PersonalCloudTransferMode.Download,
                 "backup" => PersonalCloudTransferMode.Backup,
                 _ => PersonalCloudTransferMode.Upload
-            }
+            },
+            BackupSession = tag.TryGetProperty("backup_session", out var session) && session.ValueKind == JsonValueKind.Number
+                ? session.GetInt64()
+                : null
         };
     }
 

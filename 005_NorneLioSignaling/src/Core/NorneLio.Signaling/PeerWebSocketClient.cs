@@ -134,7 +134,8 @@ public sealed class PeerWebSocketClient : IPeerSignalingClient, IAsyncDisposable
                     PersonalCloudTransferMode.Download => "download",
                     PersonalCloudTransferMode.Backup => "backup",
                     _ => "upload"
-                }
+                },
+                backup_session = cloudTag.BackupSession
             };
 
         return SendAsync("transfer_offer", new
