@@ -149,7 +149,10 @@ public sealed partial class MainWindow : Window
             }
         }
 
-        if (await IsAutoReceiveAllowedAsync(job.PeerDeviceId))
+        // No offer is taken without asking when it would leave the receive volume under the threshold.
+        var freeBytes = ReceiveVolumeFreeBytes(settings);
+        var lowStorage = freeBytes - job.TotalSize < settings.LowStorageThresholdBytes;
+        if (!lowStorage && await IsAutoReceiveAllowedAsync(job.PeerDeviceId, settings, job.TotalSize))
         {
             // Peer has auto-receive enabled for this device: accept into the
             // configured receive folder, else Downloads.
@@ -158,7 +161,7 @@ public sealed partial class MainWindow : Window
             return;
         }
 
-        await this.ShowIncomingTransferDialogAsync(job, settings);
+        await this.ShowIncomingTransferDialogAsync(job, settings, lowStorage ? freeBytes : null);
     }
 
     private static string GetAutoReceiveFolder(NorneLio.Core.Models.AppSettings settings)
@@ -174,7 +177,19 @@ public sealed partial class MainWindow : Window
         return downloads;
     }
 
-    private static async Task<bool> IsAutoReceiveAllowedAsync(string? peerDeviceId)
+    private static long ReceiveVolumeFreeBytes(NorneLio.Core.Models.AppSettings settings)
+    {
+        try
+        {
+            return new DriveInfo(Path.GetPathRoot(GetAutoReceiveFolder(settings))!).AvailableFreeSpace;
+        }
+        catch (Exception ex) when (ex is ArgumentException or IOException or UnauthorizedAccessException)
+        {
+            return long.MaxValue; // A network share has no drive to measure.
+        }
+    }
+
+    private static async Task<bool> IsAutoReceiveAllowedAsync(string? peerDeviceId, NorneLio.Core.Models.AppSettings settings, long totalSize)
     {
         if (string.IsNullOrEmpty(peerDeviceId))
         {
@@ -188,7 +203,9 @@ public sealed partial class MainWindow : Window
             var devices = await session.ExecuteAsync(
                 (token, ct) => api.ListTrustedDevicesAsync(token, ct),
                 CancellationToken.None);
-            return devices.Any(d => d.DeviceId == peerDeviceId && d.CanAutoReceive == true);
+            // Granted for this device, or by "auto-accept files from trusted devices" up to its size cap.
+            var autoAccept = settings.AutoAcceptFromTrusted && totalSize <= settings.AutoAcceptMaxSizeBytes;
+            return devices.Any(d => d.DeviceId == peerDeviceId && (d.CanAutoReceive == true || autoAccept));
         }
         catch
         {
@@ -198,7 +215,8 @@ public sealed partial class MainWindow : Window
 
     private async Task ShowIncomingTransferDialogAsync(
         NorneLio.Core.Models.TransferJob job,
-        NorneLio.Core.Models.AppSettings settings)
+        NorneLio.Core.Models.AppSettings settings,
+        long? lowStorageFreeBytes)
     {
         var manager = App.Services.GetRequiredService<NorneLio.Core.Abstractions.IPeerTransferManager>();
 
@@ -211,7 +229,10 @@ public sealed partial class MainWindow : Window
                 "Transfers_IncomingBody",
                 DeviceNames.Display(job.PeerDeviceId, job.PeerDeviceName),
                 fileSummary,
-                Views.TransferFormat.Bytes(job.TotalSize)),
+                Views.TransferFormat.Bytes(job.TotalSize))
+                + (lowStorageFreeBytes is { } free
+                    ? Environment.NewLine + Environment.NewLine + Loc.Format("Transfers_LowStorageWarning", Views.TransferFormat.Bytes(free))
+                    : ""),
             PrimaryButtonText = Loc.Get("Transfers_Accept"),
             CloseButtonText = Loc.Get("Transfers_Decline"),
             DefaultButton = ContentDialogButton.Primary,
