@@ -23,10 +23,7 @@ public class BackupSyncAndSearchTests(PeerServerFixture fixture) : IClassFixture
         Directory.CreateDirectory(Path.Combine(folder, "sub"));
         File.WriteAllText(Path.Combine(folder, "sub", "old.docx.bak"), "backup copy");
         var manager = a.Get<IBackupSyncManager>();
-        var rule = manager.AddRule("Documents", SyncMode.OneWay, folder, ["*.docx", "*.txt", "*.tmp", "*.bak"], []);
-        // The rule's peer, as the rule store keeps it.
-        var store = a.Get<ISyncRuleStore>();
-        store.Save([store.GetAll().Single() with { PeerUserId = b.UserId, PeerDeviceId = b.DeviceId, PeerDeviceName = "Laptop" }]);
+        var rule = manager.AddRule("Documents", SyncMode.OneWay, folder, ["*.docx", "*.txt", "*.tmp", "*.bak"], [], await a.TrustedAsync(b));
 
         await manager.RunOnceAsync(rule.RuleId);
 

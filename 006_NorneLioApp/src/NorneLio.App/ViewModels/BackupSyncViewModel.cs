@@ -51,11 +51,11 @@ public sealed class BackupSyncViewModel
     }
 
     public bool AddRule(string name, SyncMode mode, string localFolder,
-        IReadOnlyList<string> includeFilters, IReadOnlyList<string> excludeFilters)
+        IReadOnlyList<string> includeFilters, IReadOnlyList<string> excludeFilters, PeerDevice? peerDevice = null)
     {
         try
         {
-            _manager.AddRule(name, mode, localFolder, includeFilters, excludeFilters);
+            _manager.AddRule(name, mode, localFolder, includeFilters, excludeFilters, peerDevice);
             Refresh();
             ErrorMessage = null;
             return true;

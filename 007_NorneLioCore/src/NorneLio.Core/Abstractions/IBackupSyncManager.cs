@@ -9,7 +9,8 @@ public interface IBackupSyncManager
 {
     IReadOnlyList<SyncRule> GetRules();
     SyncRule AddRule(string name, SyncMode mode,
-                     string localFolder, IReadOnlyList<string> includeFilters, IReadOnlyList<string> excludeFilters);
+                     string localFolder, IReadOnlyList<string> includeFilters, IReadOnlyList<string> excludeFilters,
+                     PeerDevice? peerDevice = null);
     void RemoveRule(string ruleId);
     void SetEnabled(string ruleId, bool enabled);
     BackupSyncHealth GetHealth();

@@ -40,11 +40,25 @@ public sealed partial class BackupSyncPage : Page
         var includeBox = new TextBox { Header = Loc.Get("BackupSync_IncludeFilters"), PlaceholderText = "*.jpg, *.png" };
         var excludeBox = new TextBox { Header = Loc.Get("BackupSync_ExcludeFilters"), PlaceholderText = "*.tmp, node_modules" };
 
+        // The device the rule backs up to: one a transfer can be sent to, as the Transfers page finds them.
+        var devicesViewModel = App.Services.GetRequiredService<DevicesViewModel>();
+        await devicesViewModel.RefreshCommand.ExecuteAsync(null);
+        var devices = devicesViewModel.SendableDevices
+            .Where(d => d.TargetUserId is not null && d.DeviceId is not null)
+            .ToList();
+        var deviceBox = new ComboBox { Header = Loc.Get("BackupSync_Device"), HorizontalAlignment = HorizontalAlignment.Stretch };
+        foreach (var device in devices)
+        {
+            deviceBox.Items.Add(DeviceNames.Display(device.DeviceId!, device.Name));
+        }
+        deviceBox.SelectedIndex = devices.Count > 0 ? 0 : -1;
+
         var panel = new StackPanel { Spacing = 12 };
         panel.Children.Add(nameBox);
         panel.Children.Add(modeBox);
         panel.Children.Add(includeBox);
         panel.Children.Add(excludeBox);
+        panel.Children.Add(deviceBox);
 
         var dialog = new ContentDialog
         {
@@ -70,7 +84,8 @@ public sealed partial class BackupSyncPage : Page
         IReadOnlyList<string> includes = SplitFilters(includeBox.Text);
         IReadOnlyList<string> excludes = SplitFilters(excludeBox.Text);
         ShowError(null);
-        if (!_viewModel.AddRule(nameBox.Text, mode, picked.Path, includes, excludes))
+        var peerDevice = deviceBox.SelectedIndex >= 0 ? devices[deviceBox.SelectedIndex] : null;
+        if (!_viewModel.AddRule(nameBox.Text, mode, picked.Path, includes, excludes, peerDevice))
         {
             ShowError(_viewModel.ErrorMessage);
         }

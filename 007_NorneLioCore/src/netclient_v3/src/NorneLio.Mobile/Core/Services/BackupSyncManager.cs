@@ -40,7 +40,8 @@ public sealed class BackupSyncManager : IBackupSyncManager
         SyncMode mode,
         string localFolder,
         IReadOnlyList<string> includeFilters,
-        IReadOnlyList<string> excludeFilters)
+        IReadOnlyList<string> excludeFilters,
+        PeerDevice? peerDevice = null)
     {
         var normalizedFolder = Path.GetFullPath(localFolder);
         if (!Directory.Exists(normalizedFolder))
@@ -54,6 +55,9 @@ public sealed class BackupSyncManager : IBackupSyncManager
             LocalFolder = normalizedFolder,
             IncludeFilters = includeFilters,
             ExcludeFilters = excludeFilters,
+            PeerUserId = peerDevice?.TargetUserId ?? 0,
+            PeerDeviceId = peerDevice?.DeviceId,
+            PeerDeviceName = peerDevice?.Name,
         };
 
         var rules = _store.GetAll().ToList();
