@@ -39,7 +39,7 @@ public sealed class TestDevice : IAsyncDisposable
         services.AddSingleton<IIdentityStore>(_ => new SecureIdentityStore(storageDirectory));
         services.AddSingleton<ISessionStore>(_ => new SecureSessionStore(storageDirectory));
         services.AddSingleton<IAppSettingsStore>(_ => new LocalAppSettingsStore(storageDirectory));
-        services.AddSingleton<IAppLogger>(_ => new RollingFileLogger(storageDirectory));
+        services.AddSingleton<IAppLogger>(_ => new RollingFileLogger(Path.Combine(storageDirectory, "logs")));
         services.AddSingleton<IFileHashService, Sha256FileHashService>();
         services.AddSingleton<ITransferStore>(_ => new SqliteTransferStore(storageDirectory));
         services.AddSingleton<IPersonalCloudRootStore>(_ => new LocalPersonalCloudRootStore(storageDirectory));

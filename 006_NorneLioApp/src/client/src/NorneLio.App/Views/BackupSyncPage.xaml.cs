@@ -100,7 +100,8 @@ public sealed partial class BackupSyncPage : Page
 
     private void OnRuleEnabledToggled(object sender, RoutedEventArgs e)
     {
-        if (sender is not ToggleSwitch toggle || toggle.Tag is not SyncRuleViewModel rule)
+        // Only a change by the user: making or rebuilding the row sets IsOn from the rule too.
+        if (sender is not ToggleSwitch toggle || toggle.Tag is not SyncRuleViewModel rule || toggle.IsOn == rule.Enabled)
         {
             return;
         }
