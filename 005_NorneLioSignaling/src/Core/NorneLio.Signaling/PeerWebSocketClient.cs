@@ -52,6 +52,7 @@ public sealed class PeerWebSocketClient : IPeerSignalingClient, IAsyncDisposable
         }
         catch (Exception ex)
         {
+            socket.Dispose();
             Disconnected?.Invoke(this, ex.Message);
             return;
         }
@@ -283,7 +284,7 @@ public sealed class PeerWebSocketClient : IPeerSignalingClient, IAsyncDisposable
         CancellationToken ct = default)
     {
         var id = transferId ?? $"tr_{Guid.NewGuid():N}";
-        await SendAsync("policy_ask", new
+        var sent = await SendAsync("policy_ask", new
         {
             target_device_id = targetDeviceId,
             transfer_id = id,
@@ -293,6 +294,7 @@ public sealed class PeerWebSocketClient : IPeerSignalingClient, IAsyncDisposable
             conflict_resolution = conflictResolution,
             device_name = deviceName
         }, ct);
+        if (!sent) throw new InvalidOperationException("The policy ask was not sent: the signaling connection is closed.");
         return id;
     }
 

@@ -313,7 +313,17 @@ public sealed class PeerApiClient : IPeerApiClient
     {
         using var response = await _http.SendAsync(request, ct);
         var text = await response.Content.ReadAsStringAsync(ct);
-        using var document = JsonDocument.Parse(string.IsNullOrEmpty(text) ? "{}" : text);
+        JsonDocument document;
+        try
+        {
+            document = JsonDocument.Parse(string.IsNullOrEmpty(text) ? "{}" : text);
+        }
+        catch (JsonException)
+        {
+            throw new PeerApiException($"Peer API returned a malformed response ({(int)response.StatusCode})", (int)response.StatusCode);
+        }
+
+        using var parsed = document;
         var root = document.RootElement;
         var success = root.TryGetProperty("success", out var successElement) && successElement.ValueKind == JsonValueKind.True;
         if (!response.IsSuccessStatusCode || !success)
