@@ -169,6 +169,10 @@ public sealed partial class DevicesViewModel : ObservableObject
         {
             ErrorMessage = ex.Message;
         }
+        catch (Exception ex)
+        {
+            ErrorMessage = Loc.Format("Err_CouldNotRevokeDevice", ex.Message);
+        }
     }
 
     /// <summary>

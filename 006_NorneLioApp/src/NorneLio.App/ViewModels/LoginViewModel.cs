@@ -103,5 +103,9 @@ public sealed partial class LoginViewModel : ObservableObject
         {
             ErrorMessage = ex.Message;
         }
+        catch (Exception ex)
+        {
+            ErrorMessage = Loc.Format("Err_CouldNotSignIn", ex.Message);
+        }
     }
 }

@@ -164,7 +164,7 @@ public sealed partial class PairingViewModel : ObservableObject
                 (token, ct) => _api.JoinPairingByCodeAsync(token, code, ct));
 
             ApplyCounterpart(pairing);
-            _waitingForCounterpartConfirmation = true;
+            _waitingForCounterpartConfirmation = false;
             Stage = PairingStage.ConfirmingJoin;
         }
         catch (PeerApiException ex)

@@ -202,6 +202,11 @@ public sealed partial class PairingPage : Page
         await stream.WriteAsync(bytes.AsBuffer());
         stream.Seek(0);
         await image.SetSourceAsync(stream);
+        if (payload != _renderedQrPayload)
+        {
+            return; // a newer payload (or none) has been rendered meanwhile
+        }
+
         QrImage.Source = image;
     }
 
