@@ -37,6 +37,23 @@ public class StreamingTests(PeerServerFixture fixture) : IClassFixture<PeerServe
     }
 
     [Fact]
+    public async Task BinaryDataThatBeginsWithABraceArrivesAsBinary()
+    {
+        await using var offerer = new StreamingWebRtcTransport();
+        await using var answerer = new StreamingWebRtcTransport();
+        var open = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        var received = new TaskCompletionSource<byte[]>(TaskCreationOptions.RunContinuationsAsynchronously);
+        offerer.DataChannelOpen += (_, _) => open.TrySetResult();
+        answerer.BinaryMessageReceived += (_, data) => received.TrySetResult(data);
+        await offerer.SetRemoteAnswerAsync(await answerer.CreateAnswerAsync(await offerer.CreateOfferAsync([]), []));
+        await open.Task.WaitAsync(TimeSpan.FromSeconds(10));
+
+        var json = "{\"title\": \"clip\"}"u8.ToArray(); // a chunk of a JSON file
+        await offerer.SendBinaryAsync(json);
+        Assert.Equal(json, await received.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+    }
+
+    [Fact]
     public async Task OverHttpTheReplyLetsTheViewerReadFromTheLanServer()
     {
         var (host, viewer) = await Accounts.PairedAsync(Server);

@@ -28,6 +28,7 @@ public sealed record LanStreamResource(string AbsolutePath, long Length, string 
 public sealed class LanHttpsStreamServer : IAsyncDisposable
 {
     private const int ChunkSize = 64 * 1024;
+    private const int MaxHeadSize = 32 * 1024;
     private static readonly TimeSpan IdleTimeout = TimeSpan.FromSeconds(60);
 
     private readonly Func<string, string, LanStreamResource?> _resolve;
@@ -153,15 +154,20 @@ public sealed class LanHttpsStreamServer : IAsyncDisposable
         }
     }
 
-    /// <summary>Reads a request line and its header lines up to the empty line; null at end of stream.</summary>
+    /// <summary>Reads a request line and its header lines up to the empty line; null at end of stream; throws (closing the connection) past <see cref="MaxHeadSize"/> bytes.</summary>
     private static async Task<List<string>?> ReadHeadAsync(Stream input, CancellationTokenSource idle)
     {
         idle.CancelAfter(IdleTimeout);
         var lines = new List<string>();
         var line = new StringBuilder();
         var one = new byte[1];
+        int size = 0;
         while (await input.ReadAsync(one, idle.Token).ConfigureAwait(false) == 1)
         {
+            if (++size > MaxHeadSize)
+            {
+                throw new InvalidDataException($"The request head is longer than {MaxHeadSize} bytes.");
+            }
             if (one[0] != (byte)'\n')
             {
                 line.Append((char)one[0]);

@@ -197,6 +197,7 @@ public sealed class PeerStreamingService : IPeerStreamingService, IAsyncDisposab
             transport.Closed += (_, reason) =>
             {
                 _logger.Info("Streaming", $"OpenStreamAsync: transport closed for {connectId}: {reason}");
+                _clientSessions.TryRemove(connectId, out var _);
                 client.FailAllPending(new IOException($"Streaming connection closed: {reason}"));
             };
 
@@ -244,7 +245,7 @@ public sealed class PeerStreamingService : IPeerStreamingService, IAsyncDisposab
         {
             // Bound to this streaming connection and versioned/prefixed so it can never be
             // substituted for a different protocol's signed SDP over the same identity key.
-            var signedBytes = System.Text.Encoding.UTF8.GetBytes("peer-sdp-v1\n" + connectId + "\n" + sdp);
+            var signedBytes = SdpSigningBytes(connectId, sdp);
             return new SdpSignal
             {
                 Sdp = sdp,
@@ -257,6 +258,35 @@ public sealed class PeerStreamingService : IPeerStreamingService, IAsyncDisposab
         {
             _logger.Warn("Streaming", $"Could not sign the streaming SDP for {connectId}: {ex.Message}");
             return new SdpSignal { Sdp = sdp };
+        }
+    }
+
+    private static byte[] SdpSigningBytes(string connectId, string sdp) => System.Text.Encoding.UTF8.GetBytes("peer-sdp-v1\n" + connectId + "\n" + sdp);
+
+    /// <summary>
+    /// Whether a received SDP signal carries a valid signature, as <see cref="BuildSignedSdpSignal"/> makes it,
+    /// by the identity key whose fingerprint this account's trusted-device list holds for the sending device.
+    /// </summary>
+    private async Task<bool> IsSignedByDeviceAsync(JsonElement signal, string? deviceId, string connectId)
+    {
+        try
+        {
+            var device = (await GetTrustedDevicesCachedAsync()).FirstOrDefault(d => d.DeviceId == deviceId);
+            byte[] publicKey = Convert.FromBase64String(signal.GetProperty("identity_public_key").GetString()!);
+            if (device?.KeyFingerprint is not { Length: > 0 } fingerprint
+                || !string.Equals(fingerprint, Convert.ToHexString(SHA256.HashData(publicKey)), StringComparison.OrdinalIgnoreCase))
+            {
+                return false;
+            }
+
+            using var key = ECDsa.Create();
+            key.ImportSubjectPublicKeyInfo(publicKey, out _);
+            byte[] signature = Convert.FromBase64String(signal.GetProperty("identity_signature").GetString()!);
+            return key.VerifyData(SdpSigningBytes(connectId, signal.GetProperty("sdp").GetString()!), signature, HashAlgorithmName.SHA256);
+        }
+        catch
+        {
+            return false;
         }
     }
 
@@ -298,9 +328,10 @@ public sealed class PeerStreamingService : IPeerStreamingService, IAsyncDisposab
                     break;
             }
         }
-        catch
+        catch (Exception ex)
         {
             // One bad message never kills the loop.
+            _logger.Warn("Streaming", $"Could not handle {e.Event}: {ex.Message}");
         }
     }
 
@@ -408,6 +439,11 @@ public sealed class PeerStreamingService : IPeerStreamingService, IAsyncDisposab
         long senderUserId = payload.GetProperty("sender_user_id").GetInt64();
         string? senderDeviceId = payload.TryGetProperty("sender_device_id", out var didElement) ? didElement.GetString() : null;
         string sdp = payload.GetProperty("signal").GetProperty("sdp").GetString()!;
+        if (!await IsSignedByDeviceAsync(payload.GetProperty("signal"), session.SenderDeviceId, connectId))
+        {
+            _logger.Warn("Streaming", $"HandleSignalOfferAsync: ignoring offer for {connectId}: it is not signed by {senderDeviceId}'s identity key.");
+            return;
+        }
         _logger.Info("Streaming", $"HandleSignalOfferAsync: accepting offer for {connectId} from {senderDeviceId}");
 
         var transport = new StreamingWebRtcTransport();
@@ -445,23 +481,27 @@ public sealed class PeerStreamingService : IPeerStreamingService, IAsyncDisposab
         }
     }
 
-    private Task HandleSignalAnswerAsync(JsonElement payload)
+    private async Task HandleSignalAnswerAsync(JsonElement payload)
     {
         string connectId = payload.GetProperty("transfer_id").GetString()!;
         if (!_clientSessions.TryGetValue(connectId, out var session))
         {
-            return Task.CompletedTask;
+            return;
         }
 
         if (!IsFromDevice(payload, session.TargetUserId, session.TargetDeviceId))
         {
             _logger.Warn("Streaming", $"HandleSignalAnswerAsync: ignoring answer for {connectId} from a device other than the stream host.");
-            return Task.CompletedTask;
+            return;
         }
 
         string sdp = payload.GetProperty("signal").GetProperty("sdp").GetString()!;
+        if (!await IsSignedByDeviceAsync(payload.GetProperty("signal"), session.TargetDeviceId, connectId))
+        {
+            _logger.Warn("Streaming", $"HandleSignalAnswerAsync: ignoring answer for {connectId}: it is not signed by the stream host's identity key.");
+            return;
+        }
         session.RemoteAnswerTcs.TrySetResult(sdp);
-        return Task.CompletedTask;
     }
 
     private async Task HandleIceCandidateAsync(JsonElement payload)

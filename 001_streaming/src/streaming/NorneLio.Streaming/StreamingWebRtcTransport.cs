@@ -18,6 +18,8 @@ public sealed class StreamingWebRtcTransport : IPeerWebRtcTransport
     private string? _selectedTransport;
     private bool _hasRelay, _hasSrflx;
     private bool _closed;
+    private bool _remoteDescriptionSet;
+    private readonly List<RTCIceCandidateInit> _pendingRemoteIce = new();
 
     /// <summary>
     /// Grace timer that fires <see cref="Closed"/> if the peer stays disconnected
@@ -66,6 +68,7 @@ public sealed class StreamingWebRtcTransport : IPeerWebRtcTransport
         var result = peer.setRemoteDescription(remote);
         if (result != SetDescriptionResultEnum.OK)
             throw new InvalidOperationException($"Could not apply the remote connection offer ({result}).");
+        ApplyPendingRemoteIce(peer);
         var answer = peer.createAnswer();
         await peer.setLocalDescription(answer);
         return answer.sdp;
@@ -78,18 +81,45 @@ public sealed class StreamingWebRtcTransport : IPeerWebRtcTransport
         var result = peer.setRemoteDescription(remote);
         if (result != SetDescriptionResultEnum.OK)
             throw new InvalidOperationException($"Could not apply the remote connection answer ({result}).");
+        ApplyPendingRemoteIce(peer);
         return Task.CompletedTask;
     }
 
     public Task AddRemoteIceCandidateAsync(string candidate, string mid, int index, CancellationToken ct = default)
     {
-        _peer?.addIceCandidate(new RTCIceCandidateInit
+        var init = new RTCIceCandidateInit
         {
             candidate = candidate,
             sdpMid = mid,
             sdpMLineIndex = (ushort)Math.Clamp(index, 0, ushort.MaxValue),
-        });
+        };
+        lock (_pendingRemoteIce)
+        {
+            // A candidate can overtake the remote description; keep it until that is set.
+            if (!_remoteDescriptionSet)
+            {
+                _pendingRemoteIce.Add(init);
+                return Task.CompletedTask;
+            }
+        }
+        _peer?.addIceCandidate(init);
         return Task.CompletedTask;
+    }
+
+    /// <summary>Marks the remote description set and applies the candidates that arrived before it.</summary>
+    private void ApplyPendingRemoteIce(RTCPeerConnection peer)
+    {
+        List<RTCIceCandidateInit> pending;
+        lock (_pendingRemoteIce)
+        {
+            _remoteDescriptionSet = true;
+            pending = _pendingRemoteIce.ToList();
+            _pendingRemoteIce.Clear();
+        }
+        foreach (var candidate in pending)
+        {
+            peer.addIceCandidate(candidate);
+        }
     }
 
     public Task SendBinaryAsync(byte[] data, CancellationToken ct = default)
@@ -175,7 +205,7 @@ public sealed class StreamingWebRtcTransport : IPeerWebRtcTransport
             if (state == RTCPeerConnectionState.closed)
             {
                 CancelDisconnectGrace();
-                Closed?.Invoke(this, "connection closed");
+                if (!_closed) Closed?.Invoke(this, "connection closed");
                 return;
             }
             if (state is RTCPeerConnectionState.disconnected or RTCPeerConnectionState.failed)
@@ -257,13 +287,14 @@ public sealed class StreamingWebRtcTransport : IPeerWebRtcTransport
         channel.onclose += () => { if (!_closed) Closed?.Invoke(this, "data_channel_closed"); };
         channel.onmessage += (sender, protocol, data) =>
         {
-            // PPID 51 = WebRTC String, 56 = WebRTC String Empty. Anything else
+            // PPID 51 = WebRTC String, 56 = WebRTC String Empty. PPID 53 (WebRTC
+            // Binary) is always binary, whatever its first byte; anything else
             // is binary unless it starts with '{'. Route the string form to
             // TextMessageReceived so the streaming service can parse the JSON
             // control envelope.
             var isText = protocol == DataChannelPayloadProtocols.WebRTC_String
                       || protocol == DataChannelPayloadProtocols.WebRTC_String_Empty
-                      || (data.Length > 0 && data[0] == (byte)'{');
+                      || (protocol != DataChannelPayloadProtocols.WebRTC_Binary && data.Length > 0 && data[0] == (byte)'{');
             if (isText) TextMessageReceived?.Invoke(this, System.Text.Encoding.UTF8.GetString(data));
             else BinaryMessageReceived?.Invoke(this, data);
         };
