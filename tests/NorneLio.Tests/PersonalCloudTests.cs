@@ -33,6 +33,10 @@ public class PersonalCloudTests(PeerServerFixture fixture) : IClassFixture<PeerS
         Assert.Throws<UnauthorizedAccessException>(() => manager.ListEntries(root.RootId, "../store"));
         Assert.Throws<InvalidOperationException>(() => manager.AddRoot(Path.Combine(root.LocalPath, "Copy"), "Inside"));
         Assert.Throws<InvalidOperationException>(() => manager.AddRoot(dir.Path, "Around"));
+        Assert.Throws<UnauthorizedAccessException>(() => manager.Rename(root.RootId, "", "Moved"));
+        Assert.Throws<UnauthorizedAccessException>(() => manager.Delete(root.RootId, "Copy/.."));
+        Assert.Throws<IOException>(() => manager.Copy(root.RootId, "Copy", "Copy/Inner"));
+        Assert.Equal(["b.txt"], manager.ListEntries(root.RootId, "Copy").Select(e => e.Name));
         manager.RemoveRoot(root.RootId);
         Assert.Empty(manager.GetRoots());
     }
@@ -123,6 +127,7 @@ public class PersonalCloudTests(PeerServerFixture fixture) : IClassFixture<PeerS
         File.WriteAllText(local, "# notes");
         await remote.RequestUploadAsync(host.UserId, host.DeviceId, "Desk PC", root.RootId, "docs/notes.md", local);
         await Accounts.EventuallyAsync(() => File.Exists(Path.Combine(root.LocalPath, "docs", "notes.md")));
+        await Assert.ThrowsAsync<IOException>(() => remote.RequestUploadAsync(host.UserId, host.DeviceId, "Desk PC", root.RootId, "missing/notes.md", local));
 
         // A backup lands in the guest's own device folder, which only the guest lists and deletes.
         var backup = await guest.Get<IPeerTransferManager>().SendFilesAsync(host.UserId, host.DeviceId, "Desk PC", [local],

@@ -134,6 +134,11 @@ public sealed class PersonalCloudManager : IPersonalCloudManager
     public void Rename(string rootId, string relativePath, string newName)
     {
         string oldAbsolute = ResolveSafePath(rootId, relativePath);
+        if (IsWithin(oldAbsolute, RequireRoot(rootId).LocalPath))
+        {
+            throw new UnauthorizedAccessException("Path escapes the PersonalCloud root.");
+        }
+
         string parent = Path.GetDirectoryName(oldAbsolute)!;
         string newAbsolute = SafeCombine(parent, newName);
 
@@ -186,6 +191,9 @@ public sealed class PersonalCloudManager : IPersonalCloudManager
         if (Directory.Exists(destinationAbsolute) || File.Exists(destinationAbsolute))
             throw new IOException("Destination already exists: " + destinationRelativePath);
 
+        if (IsWithin(sourceAbsolute, destinationAbsolute))
+            throw new IOException("Destination is inside the source folder: " + destinationRelativePath);
+
         string? destinationParent = Path.GetDirectoryName(destinationAbsolute);
         if (destinationParent != null)
             Directory.CreateDirectory(destinationParent);
@@ -217,6 +225,11 @@ public sealed class PersonalCloudManager : IPersonalCloudManager
     public void Delete(string rootId, string relativePath)
     {
         string absolute = ResolveSafePath(rootId, relativePath);
+        if (IsWithin(absolute, RequireRoot(rootId).LocalPath))
+        {
+            throw new UnauthorizedAccessException("Path escapes the PersonalCloud root.");
+        }
+
         if (Directory.Exists(absolute))
         {
             Directory.Delete(absolute, recursive: true);

@@ -22,6 +22,9 @@ public sealed class PersonalCloudRemoteService : IPersonalCloudRemoteService, IA
     private static readonly TimeSpan RequestTimeout = TimeSpan.FromSeconds(20);
     internal const string DeviceMarkerFile = ".taltaren-device";
 
+    // Backup offers are handled concurrently; one at a time picks and creates its device folder.
+    private static readonly Lock BackupFolderGate = new();
+
     private readonly IPeerSignalingClient _signaling;
     private readonly IPeerApiClient _api;
     private readonly IPeerSessionManager _sessionManager;
@@ -651,7 +654,7 @@ public sealed class PersonalCloudRemoteService : IPersonalCloudRemoteService, IA
     {
         var ctx = ReadContext(payload);
         var rootId = payload.GetProperty("root_id").GetString()!;
-        var path = ReadPath(payload);
+        var path = payload.GetProperty("destination_path").GetString()!;
 
         if (!await IsPermittedAsync(ctx.SenderDeviceId, d => d.CanUpload))
         {
@@ -981,6 +984,7 @@ public sealed class PersonalCloudRemoteService : IPersonalCloudRemoteService, IA
         }
 
         var backupRoot = BackupStore.RootFolder(configuredBackupFolder);
+        using var folderScope = BackupFolderGate.EnterScope();
 
         var deviceRoot = backupSessionSeconds is { } session
             ? ResolveSnapshotFolder(backupRoot, senderDeviceId, senderDeviceName, session)   // Complete
