@@ -111,13 +111,15 @@ public class TransferTests(PeerServerFixture fixture) : IClassFixture<PeerServer
         var settings = a.Get<IAppSettingsStore>();
         settings.Save(settings.Get() with { BandwidthLimitKBps = 200 });
         var file = WriteFile(a.Storage.Sub("Out"), "movie.mp4", 600_000);
+        var subtitles = WriteFile(Path.Combine(a.Storage.Sub("Out"), "subs"), "movie.srt", 2_000);
         var sender = a.Get<IPeerTransferManager>();
 
-        var job = await sender.SendFilesAsync(b.UserId, b.DeviceId, "Laptop", [file]);
+        var (files, folders) = FolderSendPlan.Build(a.Storage.Sub("Out"));
+        var job = await sender.SendFilesAsync(b.UserId, b.DeviceId, "Laptop", files, folders);
         await Accounts.EventuallyAsync(() => Job(b, job.TransferId)?.TransferredBytes > 100_000);
         await b.Get<IPeerTransferManager>().PauseAsync(job.TransferId);
         await Accounts.EventuallyAsync(() => job.State == TransferState.Paused);
-        var part = Path.Combine(b.Storage.Path, "Received", "movie.mp4.part");
+        var part = Path.Combine(b.Storage.Path, "Received", "Out", "movie.mp4.part");
         var kept = new FileInfo(part).Length;
         Assert.InRange(kept, 100_000, 599_999);
 
@@ -131,7 +133,9 @@ public class TransferTests(PeerServerFixture fixture) : IClassFixture<PeerServer
 
         await Accounts.EventuallyAsync(() => job.State == TransferState.Completed);
         Assert.True(firstAfterResume >= kept);
-        Assert.Equal(File.ReadAllBytes(file), File.ReadAllBytes(Path.Combine(b.Storage.Path, "Received", "movie.mp4")));
+        Assert.Equal(File.ReadAllBytes(file), File.ReadAllBytes(Path.Combine(b.Storage.Path, "Received", "Out", "movie.mp4")));
+        // The file not begun before the pause lands in its own folder, not a nested copy.
+        Assert.Equal(File.ReadAllBytes(subtitles), File.ReadAllBytes(Path.Combine(b.Storage.Path, "Received", "Out", "subs", "movie.srt")));
     }
 
     [Fact]

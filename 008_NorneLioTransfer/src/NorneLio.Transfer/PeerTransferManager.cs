@@ -233,6 +233,9 @@ public sealed class PeerTransferManager : IPeerTransferManager, IAsyncDisposable
             throw new InvalidOperationException("Only an incoming transfer can be accepted.");
         }
 
+        // A session still held (a re-offer while connecting or transferring) lets go of its transport and part file.
+        await CloseSessionAsync(transferId);
+
         int resumeIndex;
         long resumeOffset;
         lock (_gate)
@@ -338,8 +341,13 @@ public sealed class PeerTransferManager : IPeerTransferManager, IAsyncDisposable
         if (acceptedBefore && job.State is TransferState.Paused or TransferState.Connecting
             or TransferState.Transferring or TransferState.Verifying)
         {
-            // Resumed by either side after a pause: continue into the same files.
-            await AcceptAsync(job.TransferId, Path.GetDirectoryName(job.Files[0].LocalPath)!);
+            // Resumed by either side after a pause: continue into the same files, under the same root.
+            var root = Path.GetDirectoryName(job.Files[0].LocalPath)!;
+            foreach (var _ in (job.Files[0].Metadata.RelativePath ?? "").Split(['/', Path.DirectorySeparatorChar], StringSplitOptions.RemoveEmptyEntries))
+            {
+                root = Path.GetDirectoryName(root)!;
+            }
+            await AcceptAsync(job.TransferId, root);
             return;
         }
 
@@ -663,14 +671,15 @@ public sealed class PeerTransferManager : IPeerTransferManager, IAsyncDisposable
             return;
         }
 
-        if (session.Transport is { } transport)
+        if (job.Direction == TransferDirection.Send && session.Transport is { } transport)
         {
             await transport.AddRemoteIceCandidateAsync(candidate, mid, index);
         }
-        else
+        else if (!session.QueueCandidate(candidate, mid, index))
         {
-            // The sender's candidates can overtake its offer: keep them for the answerer's transport.
-            session.QueueCandidate(candidate, mid, index);
+            // The sender's candidates can overtake its offer: they wait in the queue until the answerer's
+            // transport has the offer, and go straight in after that.
+            await session.Transport!.AddRemoteIceCandidateAsync(candidate, mid, index);
         }
     }
 
@@ -1044,6 +1053,7 @@ public sealed class PeerTransferManager : IPeerTransferManager, IAsyncDisposable
     private sealed class Session(TransferJob job)
     {
         private readonly List<(string Candidate, string? Mid, int Index)> _pendingCandidates = [];
+        private bool _candidatesDrained;
         private long _lastReportAt = Environment.TickCount64;
         private long _lastReportBytes;
 
@@ -1057,15 +1067,21 @@ public sealed class PeerTransferManager : IPeerTransferManager, IAsyncDisposable
         public int WriterIndex { get; set; } = -1;
         public long ReceivedThisSession { get; set; }
 
-        public void QueueCandidate(string candidate, string? mid, int index)
+        /// <summary>Keeps a remote candidate until the queue is drained; false once it has been.</summary>
+        public bool QueueCandidate(string candidate, string? mid, int index)
         {
-            lock (_pendingCandidates) _pendingCandidates.Add((candidate, mid, index));
+            lock (_pendingCandidates)
+            {
+                if (!_candidatesDrained) _pendingCandidates.Add((candidate, mid, index));
+                return !_candidatesDrained;
+            }
         }
 
         public List<(string Candidate, string? Mid, int Index)> DrainCandidates()
         {
             lock (_pendingCandidates)
             {
+                _candidatesDrained = true;
                 var items = _pendingCandidates.ToList();
                 _pendingCandidates.Clear();
                 return items;
