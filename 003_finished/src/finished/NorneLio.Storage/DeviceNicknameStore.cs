@@ -70,7 +70,7 @@ public sealed class LocalDeviceNicknameStore : IDeviceNicknameStore
                     foreach (var (k, v) in loaded) map[k] = v;
             }
         }
-        catch { }
+        catch { File.Move(_filePath, _filePath + ".corrupt", overwrite: true); }
         return _cached = map;
     }
 }

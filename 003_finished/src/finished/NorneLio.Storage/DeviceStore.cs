@@ -30,7 +30,7 @@ public sealed class LocalDeviceStore : IDeviceStore
                 {
                     _cached = JsonSerializer.Deserialize<List<PeerDevice>>(File.ReadAllBytes(_filePath)) ?? new();
                 }
-                catch { }
+                catch { File.Move(_filePath, _filePath + ".corrupt", overwrite: true); }
             }
             return _cached ??= Array.Empty<PeerDevice>();
         }
@@ -63,9 +63,13 @@ public sealed class LocalDeviceStore : IDeviceStore
 
     public async Task UpsertAsync(PeerDevice device, CancellationToken ct = default)
     {
-        var list = GetAll().ToList();
-        var idx = list.FindIndex(d => d.DeviceId == device.DeviceId);
-        if (idx >= 0) list[idx] = device; else list.Add(device);
-        await SaveAsync(list, ct);
+        lock (_lock)
+        {
+            var list = GetAll().ToList();
+            var idx = list.FindIndex(d => d.DeviceId == device.DeviceId);
+            if (idx >= 0) list[idx] = device; else list.Add(device);
+            Save(list);
+        }
+        await Task.CompletedTask;
     }
 }

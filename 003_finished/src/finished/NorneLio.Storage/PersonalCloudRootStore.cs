@@ -30,7 +30,7 @@ public sealed class LocalPersonalCloudRootStore : IPersonalCloudRootStore
                 {
                     _cached = JsonSerializer.Deserialize<List<PersonalCloudRoot>>(File.ReadAllBytes(_filePath));
                 }
-                catch { }
+                catch { File.Move(_filePath, _filePath + ".corrupt", overwrite: true); }
             }
             return _cached ??= Array.Empty<PersonalCloudRoot>();
         }

@@ -5,6 +5,8 @@ namespace NorneLio.Storage;
 /// <summary>
 /// Reads and writes a small secret file under the storage directory, encrypted with DPAPI for
 /// the current user where the OS has it (Windows); elsewhere the same file is kept unencrypted.
+/// A file that exists but cannot be read or decrypted is moved aside to "*.corrupt", so the
+/// next write does not replace it.
 /// </summary>
 internal static class ProtectedFile
 {
@@ -20,6 +22,7 @@ internal static class ProtectedFile
         }
         catch
         {
+            File.Move(path, path + ".corrupt", overwrite: true);
             return null;
         }
     }

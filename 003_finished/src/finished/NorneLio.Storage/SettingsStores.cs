@@ -30,7 +30,7 @@ public sealed class LocalAppSettingsStore : IAppSettingsStore
                 {
                     _cached = JsonSerializer.Deserialize<AppSettings>(File.ReadAllBytes(_filePath));
                 }
-                catch { }
+                catch { File.Move(_filePath, _filePath + ".corrupt", overwrite: true); }
             }
             return _cached ??= new AppSettings();
         }

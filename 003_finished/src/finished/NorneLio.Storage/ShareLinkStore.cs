@@ -30,7 +30,7 @@ public sealed class LocalShareLinkStore : IShareLinkStore
                 {
                     _cached = JsonSerializer.Deserialize<List<ShareLink>>(File.ReadAllBytes(_filePath));
                 }
-                catch { }
+                catch { File.Move(_filePath, _filePath + ".corrupt", overwrite: true); }
             }
             return _cached ??= Array.Empty<ShareLink>();
         }

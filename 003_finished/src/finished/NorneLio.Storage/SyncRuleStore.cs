@@ -30,7 +30,7 @@ public sealed class LocalSyncRuleStore : ISyncRuleStore
                 {
                     _cached = JsonSerializer.Deserialize<List<SyncRule>>(File.ReadAllBytes(_filePath));
                 }
-                catch { }
+                catch { File.Move(_filePath, _filePath + ".corrupt", overwrite: true); }
             }
             return _cached ??= Array.Empty<SyncRule>();
         }
