@@ -28,7 +28,7 @@ public class BackupSyncAndSearchTests(PeerServerFixture fixture) : IClassFixture
         await manager.RunOnceAsync(rule.RuleId);
 
         var received = Path.Combine(b.Storage.Path, "Received");
-        await Accounts.EventuallyAsync(() => Directory.EnumerateFiles(received).Count() == 2);
+        await Accounts.EventuallyAsync(() => Directory.EnumerateFiles(received).Count(f => !f.EndsWith(".part")) == 2);
         Assert.Equal(["notes.txt", "report.docx"], Directory.EnumerateFiles(received).Select(Path.GetFileName).Order());
         var ran = Assert.Single(manager.GetRules());
         Assert.Equal(1, ran.RunCount);
@@ -45,20 +45,49 @@ public class BackupSyncAndSearchTests(PeerServerFixture fixture) : IClassFixture
     }
 
     [Fact]
-    public async Task APeerSearchFindsTheOtherDevicesFileWithThatDevicesIdAndName()
+    public async Task APeerSearchGathersTheFilesOfEveryDeviceThatAnswersWithThatDevicesIdAndName()
     {
         var (a, b) = await Accounts.PairedAsync(Server);
         await using var _a = a;
         await using var _b = b;
+        await using var c = new TestDevice(Server);
+        var email = Accounts.NewEmail();
+        await Accounts.CreateAsync(Server, c.Api, email, "password-c1");
+        await c.StartAsync(email, "password-c1", "Tablet");
+        await Accounts.PairAsync(a, c);
         var root = b.Get<IPersonalCloudManager>().AddRoot(b.Storage.Sub("Cloud"), "Cloud");
         Directory.CreateDirectory(Path.Combine(root.LocalPath, "Trips"));
         File.WriteAllText(Path.Combine(root.LocalPath, "Trips", "Holiday-Map.pdf"), "map");
         File.WriteAllText(Path.Combine(root.LocalPath, "other.txt"), "other");
+        var tablet = c.Get<IPersonalCloudManager>().AddRoot(c.Storage.Sub("Cloud"), "Cloud");
+        File.WriteAllText(Path.Combine(tablet.LocalPath, "holiday.jpg"), "photo");
 
         var results = await a.Get<IPeerSearchService>().SearchAsync("holiday");
 
-        var found = Assert.Single(results);
+        Assert.Equal(2, results.Count);
+        var found = Assert.Single(results, r => r.DeviceId == b.DeviceId);
         Assert.Equal((b.DeviceId, "Laptop", root.RootId), (found.DeviceId, found.DeviceName, found.RootId));
         Assert.Equal(("Holiday-Map.pdf", "Trips/Holiday-Map.pdf", 3L), (found.Entry.Name, found.Entry.RelativePath, found.Entry.Size));
+        found = Assert.Single(results, r => r.DeviceId == c.DeviceId);
+        Assert.Equal(("Tablet", tablet.RootId, "holiday.jpg"), (found.DeviceName, found.RootId, found.Entry.RelativePath));
+    }
+
+    [Fact]
+    public async Task AnUploadThatFailsIsRecordedAsTheRunsErrorAndNotAsASuccess()
+    {
+        // Never signed in, so the signaling channel is down and each upload throws.
+        await using var offline = new TestDevice(Server);
+        var folder = offline.Storage.Sub("Docs");
+        File.WriteAllText(Path.Combine(folder, "report.docx"), "report");
+        var manager = offline.Get<IBackupSyncManager>();
+        var rule = manager.AddRule("Documents", SyncMode.OneWay, folder, [], [], new PeerDevice { DeviceId = "dev_peer", Name = "Laptop", TargetUserId = 2 });
+
+        await manager.RunOnceAsync(rule.RuleId);
+
+        var ran = Assert.Single(manager.GetRules());
+        Assert.Equal("Uploaded=0, Downloaded=0, Conflicts=0", ran.LastResult);
+        Assert.Null(ran.LastSuccessAt);
+        Assert.Equal(1, ran.ErrorCount);
+        Assert.Contains("report.docx", Assert.Single(manager.GetHealth().RecentErrors));
     }
 }

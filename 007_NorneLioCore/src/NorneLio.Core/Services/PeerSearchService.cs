@@ -17,7 +17,7 @@ public sealed class PeerSearchService : IPeerSearchService
     private readonly IPeerApiClient _api;
     private readonly IPeerSessionManager _sessionManager;
 
-    private readonly ConcurrentDictionary<string, TaskCompletionSource<IReadOnlyList<PeerSearchResult>>> _pendingSearches
+    private readonly ConcurrentDictionary<string, List<PeerSearchResult>> _pendingSearches
         = new();
 
     private readonly IAppLogger _logger;
@@ -75,7 +75,9 @@ public sealed class PeerSearchService : IPeerSearchService
             new TaskCompletionSource<IReadOnlyList<PeerSearchResult>>(
                 TaskCreationOptions.RunContinuationsAsynchronously);
 
-        _pendingSearches[requestId] = tcs;
+        // Every device that answers within the wait window adds its results here.
+        var gathered = new List<PeerSearchResult>();
+        _pendingSearches[requestId] = gathered;
 
         try
         {
@@ -106,8 +108,8 @@ public sealed class PeerSearchService : IPeerSearchService
             using var registration =
                 linked.Token.Register(() =>
                 {
-                    tcs.TrySetResult(
-                        Array.Empty<PeerSearchResult>());
+                    lock (gathered)
+                        tcs.TrySetResult(gathered.ToList());
                 });
 
             return await tcs.Task;
@@ -205,7 +207,7 @@ public sealed class PeerSearchService : IPeerSearchService
         try
         {
             var requestId = payload.GetProperty("request_id").GetString();
-            if (requestId == null || !_pendingSearches.TryGetValue(requestId, out var tcs))
+            if (requestId == null || !_pendingSearches.TryGetValue(requestId, out var gathered))
             {
                 return;
             }
@@ -232,7 +234,8 @@ public sealed class PeerSearchService : IPeerSearchService
                 }
             }
 
-            tcs.TrySetResult(results);
+            lock (gathered)
+                gathered.AddRange(results);
         }
         catch { }
     }

@@ -104,7 +104,7 @@ public sealed class PeerSessionManager : IPeerSessionManager
                 _logger.Info("Session", "Access token refreshed.");
                 return session.AccessToken;
             }
-            catch (PeerApiException ex)
+            catch (PeerApiException ex) when (ex.HttpStatusCode == 401)
             {
                 _logger.Warn("Session", $"Refresh rejected ({ex.HttpStatusCode}); signing out.");
                 Expire();

@@ -169,6 +169,7 @@ public sealed class BackupSyncManager : IBackupSyncManager
     private async Task<List<SyncFileInfo>> ScanFilesAsync(SyncRule rule, CancellationToken ct)
     {
         var files = new List<SyncFileInfo>();
+        var seen = new HashSet<string>();
         var includeFilters = rule.IncludeFilters.Count > 0 ? rule.IncludeFilters : ["*"];
         var excludeFilters = new HashSet<string>(
             rule.ExcludeFilters.Concat(DefaultExcludeFilters),
@@ -184,8 +185,8 @@ public sealed class BackupSyncManager : IBackupSyncManager
 
                     var relativePath = Path.GetRelativePath(rule.LocalFolder, filePath);
 
-                    // Apply exclude filters
-                    if (IsExcluded(relativePath, excludeFilters))
+                    // Apply exclude filters; a file that two include filters match is taken once
+                    if (IsExcluded(relativePath, excludeFilters) || !seen.Add(filePath))
                         continue;
 
                     var info = new FileInfo(filePath);
@@ -247,15 +248,15 @@ public sealed class BackupSyncManager : IBackupSyncManager
         switch (rule.Mode)
         {
             case SyncMode.OneWay:
-                uploaded = await UploadFilesAsync(rule, localFiles, ct);
+                uploaded = await UploadFilesAsync(rule, localFiles, errors, ct);
                 break;
             case SyncMode.TwoWay:
-                uploaded = await UploadFilesAsync(rule, localFiles, ct);
+                uploaded = await UploadFilesAsync(rule, localFiles, errors, ct);
                 downloaded = await DownloadMissingFilesAsync(rule, localFiles, ct);
                 conflicts = DetectConflicts(rule, localFiles);
                 break;
             case SyncMode.Mirror:
-                uploaded = await UploadFilesAsync(rule, localFiles, ct);
+                uploaded = await UploadFilesAsync(rule, localFiles, errors, ct);
                 downloaded = await MirrorDownloadAsync(rule, localFiles, ct);
                 break;
         }
@@ -263,7 +264,7 @@ public sealed class BackupSyncManager : IBackupSyncManager
         return (uploaded, downloaded, conflicts, errors);
     }
 
-    private async Task<int> UploadFilesAsync(SyncRule rule, List<SyncFileInfo> localFiles, CancellationToken ct)
+    private async Task<int> UploadFilesAsync(SyncRule rule, List<SyncFileInfo> localFiles, List<string> errors, CancellationToken ct)
     {
         int uploaded = 0;
         if (string.IsNullOrEmpty(rule.PeerDeviceId) || rule.PeerUserId <= 0)
@@ -287,6 +288,7 @@ public sealed class BackupSyncManager : IBackupSyncManager
             catch (Exception ex)
             {
                 _logger.Error("BackupSync", $"Upload failed for {file.RelativePath}: {ex.Message}");
+                errors.Add($"Upload failed for {file.RelativePath}: {ex.Message}");
             }
         }
         return uploaded;
