@@ -1,4 +1,7 @@
+using Microsoft.Extensions.Options;
+using NorneLio.Api;
 using NorneLio.Core.Abstractions;
+using NorneLio.Core.Configuration;
 using NorneLio.Core.Exceptions;
 using NorneLio.Core.Models;
 using NorneLio.Core.Services;
@@ -97,5 +100,17 @@ public class AccountTests(PeerServerFixture fixture) : IClassFixture<PeerServerF
         await Assert.ThrowsAsync<SessionExpiredException>(() => sessions.ExecuteAsync((token, ct) => device.Api.ListDevicesAsync(token, ct)));
         Assert.Equal(1, expired);
         Assert.Equal("", store.RefreshToken());
+
+        // A refresh the server fails to answer (503) keeps the session for the next try.
+        store.Save(new PeerAuthSession { AccessToken = "", RefreshToken = "kept" });
+        var unavailable = new PeerSessionManager(new PeerApiClient(Options.Create(new ServerConfig { BaseUrl = server.BaseUrl }), new HttpClient(new ServiceUnavailable())), store, device.Get<IAppLogger>());
+        await Assert.ThrowsAsync<PeerApiException>(() => unavailable.ExecuteAsync((token, ct) => device.Api.ListDevicesAsync(token, ct)));
+        Assert.Equal("kept", store.RefreshToken());
+    }
+
+    private sealed class ServiceUnavailable : HttpMessageHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+            => Task.FromResult(new HttpResponseMessage(System.Net.HttpStatusCode.ServiceUnavailable) { Content = new StringContent("""{"success":false,"error":{"code":"unavailable","message":"Try again later."}}""") });
     }
 }

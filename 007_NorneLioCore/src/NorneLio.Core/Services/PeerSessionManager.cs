@@ -104,7 +104,7 @@ public sealed class PeerSessionManager : IPeerSessionManager
                 _logger.Info("Session", "Access token refreshed.");
                 return session.AccessToken;
             }
-            catch (PeerApiException ex) when (ex.HttpStatusCode == 401)
+            catch (PeerApiException ex) when (ex.HttpStatusCode is null or < 500)
             {
                 _logger.Warn("Session", $"Refresh rejected ({ex.HttpStatusCode}); signing out.");
                 Expire();
