@@ -138,8 +138,8 @@ public sealed partial class MainWindow : Window
         {
             var syncFolder = !string.IsNullOrEmpty(settings.ReceiveFolder)
                 ? settings.ReceiveFolder
-                : job.Files.FirstOrDefault(f => f.BytesTransferred > 0 && !string.IsNullOrEmpty(f.LocalPath))?.LocalPath is { } localPath
-                    ? Path.GetDirectoryName(localPath)
+                : job.Files.FirstOrDefault(f => f.BytesTransferred > 0 && !string.IsNullOrEmpty(f.LocalPath)) is { } partlyReceived
+                    ? NorneLio.Transfer.PeerTransferManager.AcceptedFolder(partlyReceived)
                     : null;
             if (!string.IsNullOrEmpty(syncFolder))
             {

@@ -342,12 +342,7 @@ public sealed class PeerTransferManager : IPeerTransferManager, IAsyncDisposable
             or TransferState.Transferring or TransferState.Verifying)
         {
             // Resumed by either side after a pause: continue into the same files, under the same root.
-            var root = Path.GetDirectoryName(job.Files[0].LocalPath)!;
-            foreach (var _ in (job.Files[0].Metadata.RelativePath ?? "").Split(['/', Path.DirectorySeparatorChar], StringSplitOptions.RemoveEmptyEntries))
-            {
-                root = Path.GetDirectoryName(root)!;
-            }
-            await AcceptAsync(job.TransferId, root);
+            await AcceptAsync(job.TransferId, AcceptedFolder(job.Files[0]));
             return;
         }
 
@@ -355,6 +350,17 @@ public sealed class PeerTransferManager : IPeerTransferManager, IAsyncDisposable
         job.State = acceptedBefore ? TransferState.AwaitingAccept : TransferState.WaitingReceiver;
         await SaveAndRaiseAsync(job);
         IncomingTransferOffered?.Invoke(this, new IncomingTransferEventArgs(job));
+    }
+
+    /// <summary>The folder a receive was accepted into, worked back from one file's path and its relative folder.</summary>
+    public static string AcceptedFolder(TransferFileProgress file)
+    {
+        var root = Path.GetDirectoryName(file.LocalPath)!;
+        foreach (var _ in (file.Metadata.RelativePath ?? "").Split(['/', Path.DirectorySeparatorChar], StringSplitOptions.RemoveEmptyEntries))
+        {
+            root = Path.GetDirectoryName(root)!;
+        }
+        return root;
     }
 
     private static string TargetPath(string destinationFolder, PeerFileMetadata metadata)
