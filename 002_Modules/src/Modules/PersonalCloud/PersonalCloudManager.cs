@@ -133,12 +133,7 @@ public sealed class PersonalCloudManager : IPersonalCloudManager
 
     public void Rename(string rootId, string relativePath, string newName)
     {
-        string oldAbsolute = ResolveSafePath(rootId, relativePath);
-        if (IsWithin(oldAbsolute, RequireRoot(rootId).LocalPath))
-        {
-            throw new UnauthorizedAccessException("Path escapes the PersonalCloud root.");
-        }
-
+        string oldAbsolute = ResolveSafeItemPath(rootId, relativePath);
         string parent = Path.GetDirectoryName(oldAbsolute)!;
         string newAbsolute = SafeCombine(parent, newName);
 
@@ -224,12 +219,7 @@ public sealed class PersonalCloudManager : IPersonalCloudManager
 
     public void Delete(string rootId, string relativePath)
     {
-        string absolute = ResolveSafePath(rootId, relativePath);
-        if (IsWithin(absolute, RequireRoot(rootId).LocalPath))
-        {
-            throw new UnauthorizedAccessException("Path escapes the PersonalCloud root.");
-        }
-
+        string absolute = ResolveSafeItemPath(rootId, relativePath);
         if (Directory.Exists(absolute))
         {
             Directory.Delete(absolute, recursive: true);
@@ -255,6 +245,18 @@ public sealed class PersonalCloudManager : IPersonalCloudManager
     {
         return rootStore.GetAll().FirstOrDefault(r => r.RootId == rootId)
             ?? throw new InvalidOperationException("Unknown PersonalCloud root '" + rootId + "'.");
+    }
+
+    /// <summary>Like <see cref="ResolveSafePath"/>, for an item inside a root: the root itself is refused as well.</summary>
+    private string ResolveSafeItemPath(string rootId, string relativePath)
+    {
+        string absolute = ResolveSafePath(rootId, relativePath);
+        if (IsWithin(absolute, RequireRoot(rootId).LocalPath))
+        {
+            throw new UnauthorizedAccessException("Path escapes the PersonalCloud root.");
+        }
+
+        return absolute;
     }
 
     /// <summary>
