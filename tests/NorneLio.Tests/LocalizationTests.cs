@@ -83,7 +83,7 @@ public class LocalizationTests
     {
         var keys = new SortedSet<string>(ComposedKeys, StringComparer.Ordinal);
         var pluralKeys = new SortedSet<string>(StringComparer.Ordinal);
-        foreach (var file in Directory.EnumerateFiles(Path.Combine(RepoRoot(), "006_NorneLioApp"), "*.cs", SearchOption.AllDirectories))
+        foreach (var file in Directory.EnumerateFiles(Path.Combine(RepoRoot(), "src", "NorneLio.App"), "*.cs", SearchOption.AllDirectories))
         {
             var code = string.Join('\n', File.ReadLines(file).Where(line => !line.TrimStart().StartsWith("//")));
             foreach (Match match in LocCall.Matches(code))
@@ -95,7 +95,7 @@ public class LocalizationTests
     private static Localizer LocalizerFor(string language)
     {
         // One table only, so a key missing from it is not covered by the fallback language.
-        using var stream = File.OpenRead(Path.Combine(RepoRoot(), "006_NorneLioApp", "Strings", $"{language}.resw"));
+        using var stream = File.OpenRead(Path.Combine(RepoRoot(), "src", "NorneLio.App", "Strings", $"{language}.resw"));
         return new Localizer(new Dictionary<string, StringTable> { [language] = StringTable.Load(stream) }, language, language);
     }
 
