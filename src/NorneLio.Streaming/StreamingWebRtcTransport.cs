@@ -85,7 +85,7 @@ public sealed class StreamingWebRtcTransport : IPeerWebRtcTransport
         return Task.CompletedTask;
     }
 
-    public Task AddRemoteIceCandidateAsync(string candidate, string mid, int index, CancellationToken ct = default)
+    public Task AddRemoteIceCandidateAsync(string candidate, string? mid, int index, CancellationToken ct = default)
     {
         var init = new RTCIceCandidateInit
         {
