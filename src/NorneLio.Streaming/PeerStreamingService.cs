@@ -415,7 +415,7 @@ public sealed class PeerStreamingService : IPeerStreamingService, IAsyncDisposab
             mime_type = mimeType,
             transport = transport,
             http_addresses = transport == "http" ? _lanServer?.Addresses : null,
-            http_port = transport == "http" ? _lanServer?.Port : (int?)null,
+            http_port = transport == "http" ? _lanServer?.Port : null,
             http_token = transport == "http" ? lanSession?.LanToken : null,
             http_certificate_sha256 = transport == "http" ? _lanServer?.CertificateSha256 : null,
         });
