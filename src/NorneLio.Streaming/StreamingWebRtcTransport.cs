@@ -188,9 +188,9 @@ public sealed class StreamingWebRtcTransport : IPeerWebRtcTransport
         peer.onicecandidate += candidate =>
         {
             // Classify the candidate kind.
-            var kind = candidate.candidate?.ToLowerInvariant() ?? "";
-            if (kind.Contains("typ relay")) _hasRelay = true;
-            else if (kind.Contains("typ srflx")) _hasSrflx = true;
+            var lowered = candidate.candidate?.ToLowerInvariant() ?? "";
+            if (lowered.Contains("typ relay")) _hasRelay = true;
+            else if (lowered.Contains("typ srflx")) _hasSrflx = true;
             UpdateSelectedTransport();
             var line = WithCandidatePrefix(candidate.candidate ?? "");
             if (line.Length == 0) return;
