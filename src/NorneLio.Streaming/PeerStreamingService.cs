@@ -351,7 +351,7 @@ public sealed class PeerStreamingService : IPeerStreamingService, IAsyncDisposab
         string? senderDeviceId = payload.TryGetProperty("sender_device_id", out var didElement) ? didElement.GetString() : null;
         string rootId = payload.GetProperty("root_id").GetString()!;
         string path = payload.TryGetProperty("path", out var pathElement) ? pathElement.GetString() ?? "" : "";
-        string? requestedTransport = payload.TryGetProperty("transport", out var tElement) && tElement.ValueKind == JsonValueKind.String ? tElement.GetString() : null;
+        string? requestedTransport = payload.TryGetProperty("transport", out var transportElement) && transportElement.ValueKind == JsonValueKind.String ? transportElement.GetString() : null;
 
         // Streaming any file requires both `can_stream` and `can_browse`.
         bool denied = !await IsPermittedAsync(senderDeviceId, d => d.CanStream) || !await IsPermittedAsync(senderDeviceId, d => d.CanBrowse);
