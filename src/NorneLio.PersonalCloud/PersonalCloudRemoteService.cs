@@ -736,12 +736,12 @@ public sealed class PersonalCloudRemoteService : IPersonalCloudRemoteService, IA
                     return;
                 }
 
-                string destinationFolder;
+                string destinationFile;
                 try
                 {
                     // Resolved to "<backup>/<device>/<relative path>" and checked to stay
                     // inside that same device's folder, so a sender can never escape it.
-                    destinationFolder = ResolveBackupDestination(
+                    destinationFile = ResolveBackupDestination(
                         _settingsStore.Get().BackupFolder,
                         job.PeerDeviceId,
                         job.PeerDeviceName,
@@ -757,16 +757,16 @@ public sealed class PersonalCloudRemoteService : IPersonalCloudRemoteService, IA
 
                 // Hand the transfer the parent directory and let it apply the file name the
                 // sender chose.
-                var backupParent = Path.GetDirectoryName(destinationFolder)!;
+                var backupParent = Path.GetDirectoryName(destinationFile)!;
                 Directory.CreateDirectory(backupParent);
 
                 // A resumed transfer (TransferredBytes > 0) continues the partial file, so the
                 // existing copy must be kept. At a fresh offset an existing copy is replaced first.
-                if (job.TransferredBytes == 0 && File.Exists(destinationFolder))
+                if (job.TransferredBytes == 0 && File.Exists(destinationFile))
                 {
                     try
                     {
-                        File.Delete(destinationFolder);
+                        File.Delete(destinationFile);
                     }
                     catch (Exception replaceEx)
                     {
