@@ -1124,8 +1124,8 @@ public sealed class PersonalCloudRemoteService : IPersonalCloudRemoteService, IA
         var name = SanitizeFolderName(deviceName);
         if (name.Length == 0)
         {
-            var suffix = SanitizeId(deviceId!);
-            name = suffix[..Math.Min(8, suffix.Length)];
+            var safeId = SanitizeId(deviceId!);
+            name = safeId[..Math.Min(8, safeId.Length)];
         }
         // The moment the snapshot was taken, to minute precision — "25-05-2026 18-30", not a raw Unix
         // timestamp. Hyphens rather than colons (which are illegal in Windows folder names).
