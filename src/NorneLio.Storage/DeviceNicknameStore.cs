@@ -5,7 +5,7 @@ namespace NorneLio.Storage;
 
 /// <summary>
 /// Local JSON map of peer device id -> user nickname under
-/// %LOCALAPPDATA%\SizialPeer\device_nicknames.json.
+/// %LOCALAPPDATA%\NorneLio\device_nicknames.json.
 /// </summary>
 public sealed class LocalDeviceNicknameStore : IDeviceNicknameStore
 {

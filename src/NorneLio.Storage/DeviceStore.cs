@@ -4,7 +4,7 @@ using NorneLio.Core.Models;
 
 namespace NorneLio.Storage;
 
-/// <summary>Local JSON peer device list under %LOCALAPPDATA%\SizialPeer\devices.json.</summary>
+/// <summary>Local JSON peer device list under %LOCALAPPDATA%\NorneLio\devices.json.</summary>
 public sealed class LocalDeviceStore : IDeviceStore
 {
     private readonly string _filePath;

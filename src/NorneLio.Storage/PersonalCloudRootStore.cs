@@ -4,7 +4,7 @@ using NorneLio.Core.Models;
 
 namespace NorneLio.Storage;
 
-/// <summary>Local JSON personal cloud root list under %LOCALAPPDATA%\SizialPeer\personal_cloud_roots.json.</summary>
+/// <summary>Local JSON personal cloud root list under %LOCALAPPDATA%\NorneLio\personal_cloud_roots.json.</summary>
 public sealed class LocalPersonalCloudRootStore : IPersonalCloudRootStore
 {
     private readonly string _filePath;

@@ -5,7 +5,7 @@ using NorneLio.Core.Services;
 namespace NorneLio.Storage;
 
 /// <summary>
-/// Local-first file logger under %LOCALAPPDATA%\SizialPeer\logs\app-YYYYMMDD.log.
+/// Local-first file logger under %LOCALAPPDATA%\NorneLio\logs\app-YYYYMMDD.log.
 /// Retains 7 days, never transmits. Redacts messages before writing.
 /// </summary>
 public sealed class RollingFileLogger : IAppLogger

@@ -4,7 +4,7 @@ using NorneLio.Core.Models;
 
 namespace NorneLio.Storage;
 
-/// <summary>Local JSON AppSettingsStore under %LOCALAPPDATA%\SizialPeer\settings.json.</summary>
+/// <summary>Local JSON AppSettingsStore under %LOCALAPPDATA%\NorneLio\settings.json.</summary>
 public sealed class LocalAppSettingsStore : IAppSettingsStore
 {
     private readonly string _filePath;

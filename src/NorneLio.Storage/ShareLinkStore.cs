@@ -4,7 +4,7 @@ using NorneLio.Core.Models;
 
 namespace NorneLio.Storage;
 
-/// <summary>Local JSON share link list under %LOCALAPPDATA%\SizialPeer\share_links.json.</summary>
+/// <summary>Local JSON share link list under %LOCALAPPDATA%\NorneLio\share_links.json.</summary>
 public sealed class LocalShareLinkStore : IShareLinkStore
 {
     private readonly string _filePath;

@@ -4,7 +4,7 @@ using NorneLio.Core.Models;
 
 namespace NorneLio.Storage;
 
-/// <summary>Local JSON sync rule list under %LOCALAPPDATA%\SizialPeer\sync_rules.json.</summary>
+/// <summary>Local JSON sync rule list under %LOCALAPPDATA%\NorneLio\sync_rules.json.</summary>
 public sealed class LocalSyncRuleStore : ISyncRuleStore
 {
     private readonly string _filePath;
