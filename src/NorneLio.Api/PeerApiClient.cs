@@ -331,7 +331,7 @@ public sealed class PeerApiClient : IPeerApiClient
             var message = root.TryGetProperty("error", out var error) && error.TryGetProperty("message", out var messageElement)
                 ? messageElement.GetString()
                 : null;
-            var code = root.TryGetProperty("error", out var errorCode) && errorCode.TryGetProperty("code", out var codeElement)
+            var code = root.TryGetProperty("error", out var errorElement) && errorElement.TryGetProperty("code", out var codeElement)
                 ? codeElement.GetString()
                 : null;
             throw new PeerApiException(message ?? $"Peer API request failed ({(int)response.StatusCode})", (int)response.StatusCode, code);
