@@ -136,15 +136,15 @@ public sealed partial class MainWindow : Window
             or NorneLio.Core.Protocol.TransferState.PeerUnreachable
             or NorneLio.Core.Protocol.TransferState.Rejected)
         {
-            var syncFolder = !string.IsNullOrEmpty(settings.ReceiveFolder)
+            var destinationFolder = !string.IsNullOrEmpty(settings.ReceiveFolder)
                 ? settings.ReceiveFolder
                 : job.Files.FirstOrDefault(f => f.BytesTransferred > 0 && !string.IsNullOrEmpty(f.LocalPath)) is { } partlyReceived
                     ? NorneLio.Transfer.PeerTransferManager.AcceptedFolder(partlyReceived)
                     : null;
-            if (!string.IsNullOrEmpty(syncFolder))
+            if (!string.IsNullOrEmpty(destinationFolder))
             {
                 await App.Services.GetRequiredService<NorneLio.Core.Abstractions.IPeerTransferManager>()
-                    .AcceptAsync(job.TransferId, syncFolder);
+                    .AcceptAsync(job.TransferId, destinationFolder);
                 return;
             }
         }
