@@ -17,7 +17,7 @@ namespace NorneLio.App.ViewModels;
 /// </summary>
 public sealed partial class PairingViewModel : ObservableObject
 {
-    private const int HostPollIntervalTicks = 2; // how often (at the timer tick rate) pairing status is polled
+    private const int StatusPollIntervalTicks = 2; // how often (at the timer tick rate) pairing status is polled
 
     private readonly IPeerApiClient _api;
     private readonly IPeerSessionManager _sessionManager;
@@ -311,15 +311,15 @@ public sealed partial class PairingViewModel : ObservableObject
         {
             return;
         }
-        if (++_tickCount % HostPollIntervalTicks != 0)
+        if (++_tickCount % StatusPollIntervalTicks != 0)
         {
             return;
         }
 
-        _ = PollHostStatusAsync();
+        _ = PollPairingStatusAsync();
     }
 
-    private async Task PollHostStatusAsync()
+    private async Task PollPairingStatusAsync()
     {
         if (_polling || _pairingId is not { } pairingId)
         {
