@@ -158,7 +158,7 @@ public sealed class RemoteMediaStream : IRandomAccessStreamWithContentType
         {
             if (_cache.TryGetValue(index, out var cached))
             {
-                PrefetchAsync(index + 1);
+                Prefetch(index + 1);
                 return cached;
             }
         }
@@ -192,7 +192,7 @@ public sealed class RemoteMediaStream : IRandomAccessStreamWithContentType
             _gate.Release();
         }
 
-        PrefetchAsync(index + 1);
+        Prefetch(index + 1);
         return data;
     }
 
@@ -212,7 +212,7 @@ public sealed class RemoteMediaStream : IRandomAccessStreamWithContentType
         return worst;
     }
 
-    private void PrefetchAsync(long nextIndex)
+    private void Prefetch(long nextIndex)
     {
         var nextOffset = nextIndex * ChunkSize;
         if (nextOffset >= _session.TotalSize)
