@@ -110,7 +110,7 @@ public sealed class RemoteMediaStream : IRandomAccessStreamWithContentType
                 {
                     var pos = (long)_position + filled;
                     var chunkData = await GetChunkAsync(pos, ct);
-                    var offsetInChunk = (int)((ulong)pos % (ulong)ChunkSize);
+                    var offsetInChunk = (int)(pos % ChunkSize);
                     var copyLen = Math.Min(chunkData.Length - offsetInChunk, requested - filled);
                     Array.Copy(chunkData, offsetInChunk, collected, filled, copyLen);
                     filled += copyLen;

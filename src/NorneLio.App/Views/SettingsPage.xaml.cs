@@ -143,7 +143,7 @@ public sealed partial class SettingsPage : Page
     {
         if (_initializing)
             return;
-        if (MediaTransportCombo.SelectedItem is ComboBoxItem item && item.Tag as string is string tag)
+        if (MediaTransportCombo.SelectedItem is ComboBoxItem item && item.Tag is string tag)
         {
             _appSettings.MediaStreamingTransport = tag == "sctp" ? "sctp" : "http";
         }
