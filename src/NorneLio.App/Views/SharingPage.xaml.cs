@@ -49,7 +49,6 @@ public sealed partial class SharingPage : Page
     {
         var panel = new StackPanel { Spacing = 8, MinWidth = 360 };
         var currentPath = "";
-        string? selectedFilePath = null;
 
         var upButton = new Button { Content = Loc.Get("PersonalCloud_Up") };
         var breadcrumb = new TextBlock { Opacity = 0.8, Margin = new Thickness(0, 0, 0, 8) };
@@ -119,7 +118,7 @@ public sealed partial class SharingPage : Page
             return selected.Entry.RelativePath;
         }
 
-        return selectedFilePath;
+        return null;
     }
 
     private void OnCreateLinkClick(object sender, RoutedEventArgs e)
