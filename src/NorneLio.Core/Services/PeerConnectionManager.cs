@@ -71,10 +71,10 @@ public sealed class PeerConnectionManager : IPeerConnectionManager, IAsyncDispos
             {
                 // (Re)issue a ticket for the current access token, refreshing it
                 // first if it is near expiry.
-                var accessToken = await _session.ExecuteAsync(
+                var ticket = await _session.ExecuteAsync(
                     (token, c) => _api.IssueWebSocketTicketAsync(token, c), ct);
 
-                await _signaling.ConnectAsync(_identity.InstallationId, accessToken, new PeerCapabilities(), ct);
+                await _signaling.ConnectAsync(_identity.InstallationId, ticket, new PeerCapabilities(), ct);
 
                 if (_signaling.IsConnected)
                 {
