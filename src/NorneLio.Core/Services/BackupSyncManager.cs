@@ -280,8 +280,8 @@ public sealed class BackupSyncManager : IBackupSyncManager
                     rule.PeerDeviceId,
                     rule.PeerDeviceName ?? "Unknown",
                     [file.LocalPath],
-                    (PersonalCloudTransferTag?)null,
-                    (string?)null,
+                    null,
+                    null,
                     ct);
                 uploaded++;
             }
