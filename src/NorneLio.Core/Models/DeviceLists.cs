@@ -34,8 +34,8 @@ public static class DeviceLists
             if (IsRevoked(d) || isThisPc(d))
                 continue;
             if (!string.IsNullOrEmpty(d.DeviceId) &&
-                trustById.TryGetValue(d.DeviceId!, out PeerDevice? trusted_d))
-                accountDevices.Add(new AccountDevice(trusted_d, IsTrusted: true));
+                trustById.TryGetValue(d.DeviceId!, out PeerDevice? trustedDevice))
+                accountDevices.Add(new AccountDevice(trustedDevice, IsTrusted: true));
             else
                 accountDevices.Add(new AccountDevice(d, IsTrusted: false));
         }
