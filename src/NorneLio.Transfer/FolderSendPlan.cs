@@ -24,9 +24,9 @@ public static class FolderSendPlan
         {
             string dir = Path.GetDirectoryName(p)!;
             string rel = Path.GetRelativePath(root, dir).Replace('\\', '/');
-            string sender = string.Join('/', new[] { name, rel == "." ? "" : rel }.Where(s => s.Length > 0));
+            string senderFolder = string.Join('/', new[] { name, rel == "." ? "" : rel }.Where(s => s.Length > 0));
             paths.Add(p);
-            rels.Add(sender.Length > 0 ? sender : null);
+            rels.Add(senderFolder.Length > 0 ? senderFolder : null);
         }
         return (paths, rels);
     }
