@@ -166,7 +166,7 @@ public sealed class PeerTransferManager : IPeerTransferManager, IAsyncDisposable
         for (var i = 0; i < filePaths.Count; i++)
         {
             var folder = relativeFolders is not null && i < relativeFolders.Count ? relativeFolders[i] : null;
-            files.Add(await TransferFileMetadataBuilder.BuildAsync(filePaths[i], folder!, ct));
+            files.Add(await TransferFileMetadataBuilder.BuildAsync(filePaths[i], folder, ct));
         }
         return files;
     }

@@ -8,7 +8,7 @@ public static class TransferFileMetadataBuilder
 {
     private const int BufferSize = 1024 * 1024;
 
-    public static async Task<TransferFileProgress> BuildAsync(string localPath, string relativePath, CancellationToken ct = default)
+    public static async Task<TransferFileProgress> BuildAsync(string localPath, string? relativePath, CancellationToken ct = default)
     {
         var info = new FileInfo(localPath);
         if (!info.Exists)
