@@ -1003,10 +1003,10 @@ public sealed class PeerTransferManager : IPeerTransferManager, IAsyncDisposable
         try
         {
             var trusted = await _sessionManager.ExecuteAsync((token, c) => _api.ListTrustedDevicesAsync(token, c));
-            var own = trusted.Any(d => d.DeviceId == deviceId)
+            var devices = trusted.Any(d => d.DeviceId == deviceId)
                 ? trusted
                 : await _sessionManager.ExecuteAsync((token, c) => _api.ListDevicesAsync(token, c));
-            return own.FirstOrDefault(d => d.DeviceId == deviceId)?.Name is { Length: > 0 } name ? name : "Unknown device";
+            return devices.FirstOrDefault(d => d.DeviceId == deviceId)?.Name is { Length: > 0 } name ? name : "Unknown device";
         }
         catch
         {
