@@ -62,14 +62,14 @@ public sealed class SipSorceryWebRtcTransport : IPeerWebRtcTransport, IAsyncDisp
         var peer = Initialise(servers);
         peer.ondatachannel += channel => Wire(channel);
 
-        var remote = peer.setRemoteDescription(new RTCSessionDescriptionInit
+        var result = peer.setRemoteDescription(new RTCSessionDescriptionInit
         {
             sdp = remoteSdp,
             type = RTCSdpType.offer
         });
-        if (remote != SetDescriptionResultEnum.OK)
+        if (result != SetDescriptionResultEnum.OK)
         {
-            throw new InvalidOperationException($"Could not apply the remote connection offer ({remote}).");
+            throw new InvalidOperationException($"Could not apply the remote connection offer ({result}).");
         }
 
         var answer = peer.createAnswer();
